@@ -1,0 +1,6 @@
+namespace PRIBETIX.Domain.Dto;
+
+public class BaseCallbackDto
+{
+    public string Type { get; set; }
+}
