@@ -1,0 +1,5 @@
+namespace PRIBETIX.Shared.Helpers {
+    public static class Delimiter {
+        public const string DOT = ".";
+    }
+}

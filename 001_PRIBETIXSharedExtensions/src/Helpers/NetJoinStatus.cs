@@ -1,0 +1,11 @@
+namespace PRIBETIX.Shared.Helpers {
+    /// <summary>
+    /// The values NetGetJoinInformation reports.
+    /// </summary>
+    public enum NetJoinStatus {
+        NetSetupUnknownStatus = 0,
+        NetSetupUnjoined,
+        NetSetupWorkgroupName,
+        NetSetupDomainName
+    }
+}
