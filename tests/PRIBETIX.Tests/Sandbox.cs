@@ -8,7 +8,9 @@ namespace PRIBETIX.Tests;
 public sealed class Sandbox : IDisposable
 {
     public string Home { get; } = Directory.CreateTempSubdirectory("pribetix-test-").FullName;
-    public string LocalAppData => Path.Combine(Home, ".local", "share");
+    public string LocalAppData { get; }
+
+    public Sandbox() => LocalAppData = Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
 
     public string Write(string relativePath, string text)
     {

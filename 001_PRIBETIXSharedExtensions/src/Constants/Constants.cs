@@ -15,7 +15,7 @@ namespace PRIBETIX.Shared {
             public static readonly string DLL_PATH = Path.Combine(DIRECTORY, "wsdk-antivirus.dll");
             public static readonly string DATABASE_DIR = Path.Combine(DIRECTORY, "DefaultDatabases");
 
-            private static readonly string DATA_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WSDK");
+            private static readonly string DATA_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "WSDK");
             public static readonly string LOG_FILE_PATH = Path.Combine(DATA_DIRECTORY, "Logs", "w.log");
             public static readonly string UPDATE_LOG_FILE_PATH = Path.Combine(DATA_DIRECTORY, "Logs", "update.log");
             public static readonly string REPORTS_DIR = Path.Combine(DATA_DIRECTORY, "Reports");

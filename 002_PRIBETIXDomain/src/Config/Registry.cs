@@ -8,7 +8,7 @@ using PRIBETIX.Shared.Exceptions;
 using PRIBETIX.Shared.Extensions;
 using PRIBETIX.Shared.Helpers;
 using PRIBETIX.Shared.Logging;
-using static PRIBETIX.Domain.License;
+using PRIBETIX.Domain.License;
 
 namespace PRIBETIX.Domain.Config
 {
@@ -1298,7 +1298,7 @@ namespace PRIBETIX.Domain.Config
 
             #region Update
             if (StringExtensions.IsNullOrEmpty(Registry.App.Update.LatestVersion))
-                Registry.App.Update.LatestVersion = Utils.GetVersionString();
+                Registry.App.Update.LatestVersion = Shared.Helpers.Utils.GetVersionString();
 
             if (StringExtensions.IsNullOrEmpty(Registry.App.Update.Params))
                 Registry.App.Update.Params = "/VERYSILENT /SUPPRESSMSGBOXES /UPDATED=1";

@@ -1,4 +1,4 @@
-using PRIBETIX.Domain.Config.Registry;
+using static PRIBETIX.Domain.Config.Registry;
 using PRIBETIX.Domain.Enums;
 using PRIBETIX.Domain.Net;
 using PRIBETIX.Domain.Utils;

@@ -1,4 +1,3 @@
-using PRIBETIX.Domain.Properties;
 using PRIBETIX.Shared;
 
 namespace PRIBETIX.Domain.Models

@@ -6,7 +6,6 @@ using System.IO;
 using System.Reflection;
 using System.Resources;
 using System.Text;
-using PRIBETIX.Domain.Config.Registry;
 using PRIBETIX.Domain.Models;
 using PRIBETIX.Shared.Logging;
 

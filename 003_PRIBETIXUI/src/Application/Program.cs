@@ -1,6 +1,5 @@
-using PRIBETIX.Domain.Config.Registry;
 using PRIBETIX.Domain.Rebrands;
-using PRIBETIX.Shared.Constants;
+using PRIBETIX.Shared;
 using PRIBETIX.Shared.Exceptions;
 using PRIBETIX.Shared.Helpers;
 using PRIBETIX.Shared.Logging;

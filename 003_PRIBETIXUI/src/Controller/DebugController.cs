@@ -11,7 +11,7 @@ using PRIBETIX.Domain.Services;
 using PRIBETIX.Sciter.Helper;
 using PRIBETIX.Sciter.Objects;
 using PRIBETIX.SDK;
-using PRIBETIX.Shared.Constants;
+using static PRIBETIX.Shared.Constants;
 using PRIBETIX.Shared.Helpers;
 using PRIBETIX.Shared.Logging;
 using PRIBETIX.UI.Properties;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System;
 using System.Diagnostics;
 using System.Net;
-using PRIBETIX.Domain.Config.Registry;
 using PRIBETIX.Domain.Enums;
 using PRIBETIX.Domain.Net;
 using PRIBETIX.Domain.Utils;

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Text;
-using PRIBETIX.Domain.Config.Registry;
 using PRIBETIX.Domain.Net;
 using PRIBETIX.Domain.Rebrands;
 using PRIBETIX.Domain.Utils;

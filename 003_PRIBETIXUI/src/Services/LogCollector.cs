@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using PRIBETIX.Domain.Config.Registry;
+using static PRIBETIX.Domain.Config.Registry;
 using PRIBETIX.Domain.Models;
 using PRIBETIX.Domain.Rebrands;
 using PRIBETIX.Shared;

@@ -8,7 +8,6 @@ using PRIBETIX.Domain.Dto;
 using PRIBETIX.Domain.Net;
 using PRIBETIX.Domain.Rebrands;
 using PRIBETIX.Domain.Utils;
-using PRIBETIX.Shared.Constants;
 using PRIBETIX.Shared.Extensions;
 using PRIBETIX.Shared.Logging;
 using Logger = PRIBETIX.Shared.Logging.Logger;

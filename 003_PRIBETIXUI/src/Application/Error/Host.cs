@@ -1,9 +1,8 @@
 using System;
-using PRIBETIX.Domain.Config.Registry;
 using PRIBETIX.Domain.Rebrands;
 using PRIBETIX.Sciter.Helper;
 using PRIBETIX.Sciter.Objects;
-using PRIBETIX.Shared.Constants;
+using PRIBETIX.Shared;
 using PRIBETIX.Shared.Helpers;
 using PRIBETIX.Shared.Logging;
 using PRIBETIX.UI.Services;

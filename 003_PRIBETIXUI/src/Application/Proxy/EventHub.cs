@@ -1,5 +1,5 @@
 using System;
-using PRIBETIX.Domain.Config.Registry;
+using PRIBETIX.Domain.Config;
 using PRIBETIX.Sciter.Objects;
 
 namespace PRIBETIX.UI.Application.Proxy
