@@ -51,7 +51,7 @@ public static class MaintenanceManifest
     public static IReadOnlyList<PayloadEntry> Payload => MaintenancePayloadManifest.Entries;
 
     /// <summary>Release version stamped into the native WSDK library.</summary>
-    public static string ReleaseVersion => "1.9.100";
+    public static string ReleaseVersion => "1.9.52";
 
     /// <summary>Converts x.y.z.w payload metadata into the native wsdkVersion integer.</summary>
     public static bool TryGetNativeSdkVersion(string? fileVersion, out uint nativeVersion)

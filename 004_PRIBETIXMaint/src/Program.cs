@@ -26,7 +26,7 @@ public static class Program
         MaintenanceResult result2;
         // The platform is disposed before the report is written. Any exception from creating or
         // running it yields exit code 23.
-        try { using var platform = platformFactory(options); result2 = new MaintenanceService(platform).Execute(options.Operation, options.RequireSignedWorker, restartProduct: !options.DeferProductStart); }
+        try { using var platform = platformFactory(options); result2 = new MaintenanceService(platform).Execute(options.Operation, options.RequireSignedWorker, !options.DeferProductStart); }
         catch (Exception ex) { result2 = MaintenanceResult.Create(options.Operation); result2.ExitCode = 23; result2.Status = "unexpected-failure"; result2.Phase = "startup"; result2.Cause = MaintenanceResult.Bound(ex.Message); result2.FinalState = "not-evaluated"; }
         TryWrite(options.ReportFile, result2, reportWriter);
         return result2.ExitCode;
