@@ -21,11 +21,18 @@ namespace PRIBETIX.Sciter.Objects
 
         public SciterValue(bool value) : this(new JValue(value)) { }
 
-        public string Get(string defaultValue) => Token.Type == JTokenType.String ? (string)Token : defaultValue;
-
-        public bool Get(bool defaultValue) => Token.Type == JTokenType.Boolean ? (bool)Token : defaultValue;
-
         public override string ToString() => Token.ToString(Formatting.None);
+    }
+
+    /// <summary>
+    /// Reading a value: the default where it holds another type, or where there is no value at all, as
+    /// CallFunction's answer (the page stand-in answers no questions).
+    /// </summary>
+    public static class SciterValueExtensions
+    {
+        public static string Get(this SciterValue value, string defaultValue) => value?.Token.Type == JTokenType.String ? (string)value.Token : defaultValue;
+
+        public static bool Get(this SciterValue value, bool defaultValue) => value?.Token.Type == JTokenType.Boolean ? (bool)value.Token : defaultValue;
     }
 
     /// <summary>An element of the page; a script call comes from the page's root.</summary>

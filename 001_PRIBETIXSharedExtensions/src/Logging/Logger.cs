@@ -19,7 +19,7 @@ namespace PRIBETIX.Shared.Logging {
         public static event EventHandler<FatalErrorArgs> FatalOccurred;
 
         /// <summary>
-        /// Set by the window: receives the exceptions that background threads log as errors.
+        /// Set by the window: sends the fatal errors of background threads.
         /// </summary>
         public static Action<Exception, string> BackgroundErrorSender { get; set; }
 
@@ -55,20 +55,26 @@ namespace PRIBETIX.Shared.Logging {
 
         public static void Error(string message, params object[] args) => Write("ERROR", null, message, args);
 
-        public static void Error(Exception ex, string message, params object[] args) {
-            var text = Write("ERROR", ex, message, args);
-            if (BackgroundErrorSender == null || !Thread.CurrentThread.IsBackground || _sendingBackgroundError) return;
+        public static void Error(Exception ex, string message, params object[] args) => Write("ERROR", ex, message, args);
+
+        /// <summary>
+        /// Raises FatalOccurred; on a background thread, where the window cannot be asked, the error
+        /// goes to BackgroundErrorSender instead where one is set (once: not for a fatal error that
+        /// sending raises).
+        /// </summary>
+        public static void Fatal(Exception ex, string message, params object[] args) {
+            var text = Write("FATAL", ex, message, args);
+            if (BackgroundErrorSender == null || !Thread.CurrentThread.IsBackground) {
+                FatalOccurred?.Invoke(null, new FatalErrorArgs(text, ex));
+                return;
+            }
+            if (_sendingBackgroundError) return;
             try {
                 _sendingBackgroundError = true;
                 BackgroundErrorSender(ex, text);
             } finally {
                 _sendingBackgroundError = false;
             }
-        }
-
-        public static void Fatal(Exception ex, string message, params object[] args) {
-            var text = Write("FATAL", ex, message, args);
-            FatalOccurred?.Invoke(null, new FatalErrorArgs(text, ex));
         }
 
         private static string Write(string level, Exception ex, string message, object[] args) {

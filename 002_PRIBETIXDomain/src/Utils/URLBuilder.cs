@@ -51,14 +51,19 @@ public static class URLBuilder
 
     public static string AddIsLicensed(this string url) => url.AddQueryParam("licensed", (!Registry.App.License.IsTrial).ToString());
 
-    public static string AddLicense(this string url) => url.AddQueryParam("key", Registry.App.License.Key);
+    /// <summary>
+    /// Without a key, the stored licence key.
+    /// </summary>
+    public static string AddLicense(this string url, string key = null) => url.AddQueryParam("key", key ?? Registry.App.License.Key);
+
+    public static string AddLicenseStatus(this string url) => url.AddQueryParam("status", ((int)Registry.App.License.Status).ToString());
 
     public static string AddLicenseRemaining(this string url) => url.AddQueryParam("remaining", Registry.App.License.RemainingDays.ToString());
 
     /// <summary>
     /// Without a key, the stored licence key is checked.
     /// </summary>
-    public static string AddActivationKey(this string url, string key) => url.AddQueryParam("key", key ?? Registry.App.License.Key);
+    public static string AddActivationKey(this string url, string key) => url.AddLicense(key);
 
     public static string AddLicenseType(this string url) => url.AddQueryParam("type", ((int)Registry.App.License.Type).ToString());
 

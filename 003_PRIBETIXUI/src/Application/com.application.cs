@@ -110,8 +110,8 @@ namespace PRIBETIX.UI.Application
             licenseManager.ProxyAuthRequired   += OnProxyAuthRequired;
             licenseManager.LicenseCheckCompleted += licenseController.OnLicenseCheckCompleted;
 
-            UI.BackgroundTasks.BackgroundWorker.AddWork(new global::UI.BackgroundTasks.ConfigPullTask(configService, updateManager).Run, true);
-            UI.BackgroundTasks.BackgroundWorker.AddWork(new global::UI.BackgroundTasks.LicenseCheckTask(licenseManager).Run, true); 
+            UI.BackgroundTasks.BackgroundWorker.AddWork(new UI.BackgroundTasks.ConfigPullTask(configService, updateManager).Run, true);
+            UI.BackgroundTasks.BackgroundWorker.AddWork(new UI.BackgroundTasks.LicenseCheckTask(licenseManager).Run, true); 
 
             UI.BackgroundTasks.BackgroundWorker.Start();
         }
@@ -208,7 +208,7 @@ namespace PRIBETIX.UI.Application
                 var lastScan = PRIBETIX.Domain.Config.Registry.App.Settings.LastScan;
                 if (lastScan.IsNullOrEmpty())
                 {
-                    OnScriptCall(this, new ScriptCallEventArgs("App.onSetProtectionState", new SciterValue(ProtectionState.AtRisk.ToString())));
+                    OnScriptCall(this, new ScriptCallEventArgs("App.onSetProtectionState", new SciterValue(ProtectionState.ScanRequired.ToString())));
                     return;
                 }
 
@@ -225,7 +225,7 @@ namespace PRIBETIX.UI.Application
                 return;
             }
 
-            OnScriptCall(this, new ScriptCallEventArgs("App.onSetProtectionState", new SciterValue(ProtectionState.AtRisk.ToString())));
+            OnScriptCall(this, new ScriptCallEventArgs("App.onSetProtectionState", new SciterValue(ProtectionState.ScanRequired.ToString())));
         }
 
         private void RegisterScheduledTasks()
@@ -495,12 +495,12 @@ namespace PRIBETIX.UI.Application
             if (!PRIBETIX.Shared.Helpers.Utils.RunProcess("PRIBETIX.exe", "/PROXY", out exitCode) || exitCode == 1)
             {
                 PRIBETIX.Shared.Logging.Logger.Debug("OnProxyAuthenticationRequired failed. ExitCode: {0}", exitCode);
-                PRIBETIX.Domain.Notification.NotificationStack.Push(PRIBETIX.Domain.Notification.NotificationType.AuthenticationRequired);
+                PRIBETIX.Domain.Notification.NotificationStack.Push(PRIBETIX.Domain.Notification.NotificationType.ProxyAuthRequired);
                 return false;
             }
 
             PRIBETIX.Shared.Logging.Logger.Debug("OnProxyAuthenticationRequired succeeded. ExitCode: {0}", exitCode);
-            PRIBETIX.Domain.Notification.NotificationStack.Pop(PRIBETIX.Domain.Notification.NotificationType.AuthenticationRequired);
+            PRIBETIX.Domain.Notification.NotificationStack.Pop(PRIBETIX.Domain.Notification.NotificationType.ProxyAuthRequired);
 
             return true;
         }
@@ -638,7 +638,7 @@ namespace PRIBETIX.UI.Application
                 cloud_scanner = PRIBETIX.Domain.Config.Registry.App.Settings.CloudScanner.ToString(),
                 auto_upload = PRIBETIX.Domain.Config.Registry.App.Settings.AutoUpload.ToString()
             });
-            PRIBETIX.Domain.Notification.NotificationStack.Push(PRIBETIX.Domain.Notification.NotificationType.WillScheduledScanBegin);
+            PRIBETIX.Domain.Notification.NotificationStack.Push(PRIBETIX.Domain.Notification.NotificationType.ScheduledScan);
         }
 
         private string ConvertHexLangToCultureCode(string currentLanguageCode, string selectedLang)

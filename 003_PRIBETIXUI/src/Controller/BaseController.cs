@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Linq;
-using PRIBETIX.Domain.Config.Localization;
 using PRIBETIX.Sciter.Objects;
 using PRIBETIX.Sciter.Helper;
 using PRIBETIX.Shared.Logging;

@@ -7,11 +7,10 @@ using static PRIBETIX.Domain.Config.Registry;
 using PRIBETIX.Domain.Dto;
 using PRIBETIX.Domain.Enums;
 using PRIBETIX.Domain.Rebrands;
-using PRIBETIX.Domain.Services;
 using PRIBETIX.Sciter.Helper;
 using PRIBETIX.Sciter.Objects;
 using PRIBETIX.SDK;
-using static PRIBETIX.Shared.Constants;
+using Sdk = PRIBETIX.Shared.Constants.Sdk;
 using PRIBETIX.Shared.Helpers;
 using PRIBETIX.Shared.Logging;
 using PRIBETIX.UI.Properties;
@@ -117,7 +116,7 @@ public class DebugController : BaseController
         // Builds a sample detection to preview the realtime alert dialog without a real detection.
         var callbackDto = new ScanDetectionCallbackDto()
         {
-            Type = nameof(CallbackType.ConnectionDetection),
+            Type = nameof(CallbackType.RealtimeDetectionCallback),
             Path = @"Z:\SDKs\SciterSDK\sciter-js-sdk-4.4.8.13\bin\windows\x64\usciter.exe",
             Detection = "test-vir",
         };

@@ -58,7 +58,7 @@ public class LicenseController : BaseController
         if (!args.IsSucessful)
         {
             Logger.Error($"License check request is unsuccessful. Url: {RegistryHelper.App.Cloud.LicenceManagerURL}");
-            if (args.LicenseActor == LicenseActor.Activate)
+            if (args.LicenseActor == LicenseActor.User)
             {
                 ScriptCall(new ScriptCallEventArgs("App.onPopupMessageBox", new MessageBoxDto
                 {
@@ -85,7 +85,7 @@ public class LicenseController : BaseController
 
         // A rejected activation must not overwrite the stored licence, so the config update below
         // is skipped and only notifications and analytics run.
-        if (args.LicenseInfo?.Status != LicenseStatus.Activated && args.LicenseActor == LicenseActor.Activate)
+        if (args.LicenseInfo?.Status != LicenseStatus.Activated && args.LicenseActor == LicenseActor.User)
         {
             AdjustLicenseNotifications(args);
 
@@ -96,7 +96,7 @@ public class LicenseController : BaseController
             return;
         }
 
-        if (args.LicenseInfo?.Status == LicenseStatus.Activated && args.LicenseActor == LicenseActor.Activate)
+        if (args.LicenseInfo?.Status == LicenseStatus.Activated && args.LicenseActor == LicenseActor.User)
         {
             // Sent before UpdateLicenseConfig so old_license_key still holds the key being
             // replaced.
@@ -136,7 +136,7 @@ public class LicenseController : BaseController
 
         if (RegistryHelper.App.License.Type == LicenseType.Subscription) licenseInfoDto.Plan = RegistryHelper.App.License.SubscriptionPlan;
 
-        if (RegistryHelper.App.License.Type == LicenseType.Trial || RegistryHelper.App.License.Type == LicenseType.Normal)
+        if (RegistryHelper.App.License.Type == LicenseType.Trial || RegistryHelper.App.License.Type == LicenseType.Regular)
         {
             // Remaining days are shown only for trial or normal licences that are not lifetime; a
             // lifetime licence has no meaningful countdown.
@@ -172,7 +172,7 @@ public class LicenseController : BaseController
         {
             try
             {
-                licenseManager.CheckLicense(newLicenseKey, LicensePurchaseType.Normal, LicenseActor.Activate);
+                licenseManager.CheckLicense(newLicenseKey, LicensePurchaseType.Buy, LicenseActor.User);
             }
             catch (Exception ex)
             {
@@ -183,7 +183,7 @@ public class LicenseController : BaseController
 
     private void BuyNow()
     {
-        var storeUrl = RebrandManager.BrandInfo.ProductUrl.BuildCloudQueryUrl().AddLicense(RegistryHelper.App.License.Key).AddLicenseStatus().AddPurchaseType(LicensePurchaseType.Normal).AddIsBeta().AddIsLicensed();
+        var storeUrl = RebrandManager.BrandInfo.ProductUrl.BuildCloudQueryUrl().AddLicense(RegistryHelper.App.License.Key).AddLicenseStatus().AddPurchaseType(LicensePurchaseType.Buy).AddIsBeta().AddIsLicensed();
         if (storeUrl.IsNotNullOrEmpty()) Utils.OpenURL(storeUrl);
 
         analyticsSvc.SendEventAsync("pribetix_license_buy", new { license_key = RegistryHelper.App.License.Key });
@@ -223,11 +223,11 @@ public class LicenseController : BaseController
     {
         if (args.LicenseInfo!.Status == LicenseStatus.Activated && !RegistryHelper.App.License.IsTrial)
         {
-            NotificationStack.Pop(NotificationType.SubscriptionExpired);
-            NotificationStack.Pop(NotificationType.SubscriptionExpire);
-            NotificationStack.Pop(NotificationType.FreeTrialExpired);
-            NotificationStack.Pop(NotificationType.FreeTrialExpire);
-            NotificationStack.Pop(NotificationType.LicenseChange);
+            NotificationStack.Pop(NotificationType.LicenseExpired);
+            NotificationStack.Pop(NotificationType.LicenseRemaining);
+            NotificationStack.Pop(NotificationType.TrialFinished);
+            NotificationStack.Pop(NotificationType.TrialRemaining);
+            NotificationStack.Pop(NotificationType.TrialLicense);
         }
 
         // Recurring licences get no expiry notifications or pop-ups because they renew on their
@@ -238,7 +238,7 @@ public class LicenseController : BaseController
 
         Logger.Debug("Local notification for license will be shown on UI");
 
-        if (licenseNotificationType != NotificationType.Unknown) NotificationStack.Push(licenseNotificationType);
+        if (licenseNotificationType != NotificationType.None) NotificationStack.Push(licenseNotificationType);
 
         // The pop-up is shown only when the server sent a notification URL, even though the
         // notification itself was already pushed.
@@ -257,22 +257,22 @@ public class LicenseController : BaseController
     /// </summary>
     private NotificationType GetLicenseNotificationType(LicenseStatus status, int remainingDays)
     {
-        var type = NotificationType.Unknown;
+        var type = NotificationType.None;
 
         if (status == LicenseStatus.Expired)
         {
-            type = NotificationType.SubscriptionExpired;
-            if (RegistryHelper.App.License.IsTrial) type = NotificationType.FreeTrialExpired;
+            type = NotificationType.LicenseExpired;
+            if (RegistryHelper.App.License.IsTrial) type = NotificationType.TrialFinished;
         }
         else if (status == LicenseStatus.Activated)
         {
             // Seven days or fewer counts as near expiry; 0 and negative values also fall here.
             if (remainingDays <= 7)
             {
-                type = NotificationType.SubscriptionExpire;
-                if (RegistryHelper.App.License.IsTrial) type = NotificationType.FreeTrialExpire;
+                type = NotificationType.LicenseRemaining;
+                if (RegistryHelper.App.License.IsTrial) type = NotificationType.TrialRemaining;
             }
-            else if (RegistryHelper.App.License.IsTrial) type = NotificationType.LicenseChange;
+            else if (RegistryHelper.App.License.IsTrial) type = NotificationType.TrialLicense;
         }
 
         return type;
@@ -286,7 +286,7 @@ public class LicenseController : BaseController
     {
         MessageBoxDto popupMessageBox;
 
-        if (notificationType == NotificationType.SubscriptionExpire)
+        if (notificationType == NotificationType.LicenseRemaining)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -300,7 +300,7 @@ public class LicenseController : BaseController
                 IsLarge = true
             };
         }
-        else if (notificationType == NotificationType.SubscriptionExpired)
+        else if (notificationType == NotificationType.LicenseExpired)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -314,7 +314,7 @@ public class LicenseController : BaseController
                 IsLarge = true
             };
         }
-        else if (notificationType == NotificationType.FreeTrialExpire)
+        else if (notificationType == NotificationType.TrialRemaining)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -328,7 +328,7 @@ public class LicenseController : BaseController
                 IsLarge = true
             };
         }
-        else if (notificationType == NotificationType.FreeTrialExpired)
+        else if (notificationType == NotificationType.TrialFinished)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -392,7 +392,7 @@ public class LicenseController : BaseController
                 IsLarge = false
             };
         }
-        else if (status == LicenseStatus.Invalid)
+        else if (status == LicenseStatus.NotFound)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -404,7 +404,7 @@ public class LicenseController : BaseController
                 IsLarge = false
             };
         }
-        else if (status == LicenseStatus.NoSeatsAvailable)
+        else if (status == LicenseStatus.CapacityFull)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -416,7 +416,7 @@ public class LicenseController : BaseController
                 IsLarge = false
             };
         }
-        else if (status == LicenseStatus.ProductNotFound)
+        else if (status == LicenseStatus.InvalidProduct)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -428,7 +428,7 @@ public class LicenseController : BaseController
                 IsLarge = false
             };
         }
-        else if (status == LicenseStatus.Blocked)
+        else if (status == LicenseStatus.Suspended)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -487,7 +487,7 @@ public class LicenseController : BaseController
 
     private string BuildStoreUrlForPurchase()
     {
-        return RebrandManager.BrandInfo.ProductUrl.BuildCloudQueryUrl().AddLicense(RegistryHelper.App.License.Key).AddLicenseStatus().AddPurchaseType(LicensePurchaseType.Normal).AddIsBeta().AddIsLicensed();
+        return RebrandManager.BrandInfo.ProductUrl.BuildCloudQueryUrl().AddLicense(RegistryHelper.App.License.Key).AddLicenseStatus().AddPurchaseType(LicensePurchaseType.Buy).AddIsBeta().AddIsLicensed();
     }
 
     public override SciterValue OnEvent(string route, SciterValue[] args)

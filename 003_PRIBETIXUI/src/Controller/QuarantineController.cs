@@ -2,7 +2,6 @@ using PRIBETIX.UI.Services;
 using PRIBETIX.Sciter.Objects;
 using PRIBETIX.SDK;
 using PRIBETIX.Shared.Logging;
-using PRIBETIX.Shared.Localization;
 using PRIBETIX.Domain.Enums;
 using PRIBETIX.Sciter.Helper;
 

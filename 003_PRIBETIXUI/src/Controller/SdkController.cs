@@ -14,7 +14,6 @@ using System.Net.Http;
 using PRIBETIX.Domain.Dto;
 using System.Threading;
 using PRIBETIX.UI.Services;
-using PRIBETIX.UI.Engine.WebView2;
 using System.IO;
 
 namespace PRIBETIX.UI.Controller;
@@ -43,11 +42,11 @@ public class SdkController: BaseController
     public string CurrentScanId => _currentScanId;
 
     public SCAN_UPDATE_STATUS Status { get; private set; }
-    public SCAN_TYPE Type { get; private set; } = SCAN_TYPE.QUICK;
+    public SCAN_TYPE Type { get; private set; } = SCAN_TYPE.SCAN_SYSTEM;
 
-    public bool IsThereOnGoingScan => Status == SCAN_UPDATE_STATUS.STARTING ||
-                                      Status == SCAN_UPDATE_STATUS.CLOUD_IN_PROGRESS ||
-                                      Status == SCAN_UPDATE_STATUS.IN_PROGRESS;
+    public bool IsThereOnGoingScan => Status == SCAN_UPDATE_STATUS.STATUS_STARTED ||
+                                      Status == SCAN_UPDATE_STATUS.STATUS_ENUMERATING ||
+                                      Status == SCAN_UPDATE_STATUS.STATUS_PERFORMING;
 
     public bool IsScanFinalized => _isScanFinalized;
     public bool AnyDetection => DetectionCount > 0;
@@ -220,7 +219,7 @@ public class SdkController: BaseController
                 // then never started.
                 if (IsScanStopRequested)
                 {
-                    ScanStatusCallback((int)SCAN_UPDATE_STATUS.STOPPED, string.Empty, 0, 0, 0, 0, 0, 0, 0);
+                    ScanStatusCallback((int)SCAN_UPDATE_STATUS.STATUS_CANCELLED, string.Empty, 0, 0, 0, 0, 0, 0, 0);
                     return;
                 }
 
@@ -234,7 +233,7 @@ public class SdkController: BaseController
                 // assigned on the worker thread, so it changes only once the thread actually runs.
                 if (normalizedPaths == null || normalizedPaths.Length == 0)
                 {
-                    Type = SCAN_TYPE.QUICK;
+                    Type = SCAN_TYPE.SCAN_SYSTEM;
                     if (!_sdkManager.StartSystemScan(scanOptions, ScanStatusCallback, ScanDetectionCallback))
                     {
                         Logger.Error("Failed to start scan.");
@@ -242,7 +241,7 @@ public class SdkController: BaseController
                 }
                 else
                 {
-                    Type = SCAN_TYPE.CUSTOM;
+                    Type = SCAN_TYPE.SCAN_PATH;
                     if (!_sdkManager.StartPathScan(normalizedPaths, scanOptions, ScanStatusCallback, ScanDetectionCallback))
                     {
                         Logger.Error("Failed to start scan.");
@@ -284,7 +283,7 @@ public class SdkController: BaseController
     private CLEAN_RESULT ScanAction(List<ScanActionEventArgs> args)
     {
         Logger.Info("Applying scan actions...");
-        var result = CLEAN_RESULT.NOT_DETECTED;
+        var result = CLEAN_RESULT.CLEAN_FAILED;
 
         var quarantineCtrl = QuarantineController.GetInstance(_sdkManager);
         var whitelistCtrl = WhitelistController.GetInstance(_sdkManager);
@@ -300,7 +299,7 @@ public class SdkController: BaseController
                     break;
                 case "delete":
                     // The result becomes CLEAN_SUCCESS as soon as any one delete succeeds, and a
-                    // later failure does not undo it. When no delete succeeds, NOT_DETECTED is
+                    // later failure does not undo it. When no delete succeeds, CLEAN_FAILED is
                     // returned, even if deletes were attempted.
                     result = Clean(arg.Path) == CLEAN_RESULT.CLEAN_SUCCESS ? CLEAN_RESULT.CLEAN_SUCCESS : result;
                     break;
@@ -680,13 +679,13 @@ public class SdkController: BaseController
         // below a day, e.g. 3725 gives "01:02:05" and 90000 gives "01:00:00".
         _currentDuration = TimeSpan.FromSeconds(duration);
 
-        if (Status == SCAN_UPDATE_STATUS.FAILED)
+        if (Status == SCAN_UPDATE_STATUS.STATUS_FAILED)
         {
             var errorCode = _sdkManager.GetLastErrorCode();
             Logger.Error("Scan failed. ErrorCode: {0}", errorCode);
         }
 
-        if (Status == SCAN_UPDATE_STATUS.COMPLETED)
+        if (Status == SCAN_UPDATE_STATUS.STATUS_FINISHED)
         {
             // The last scan time is stored as a DateTime tick count in string form, in local time.
             Registry.App.Settings.LastScan = DateTime.Now.Ticks.ToString();
@@ -707,7 +706,7 @@ public class SdkController: BaseController
         // so 99.9 becomes 99.
         var callbackObject = new ScanStatusCallbackDto
         {
-            Type = CallbackType.ScanStatus.ToString(),
+            Type = CallbackType.ScanStatusCallback.ToString(),
             Status = status,
             CurrentFile = current_file,
             TotalCount = total_count,
@@ -729,7 +728,7 @@ public class SdkController: BaseController
 
         var callbackObject = new UpdateProgressCallbackDto
         {
-            Type = CallbackType.ScanStatus.ToString(),
+            Type = CallbackType.ScanStatusCallback.ToString(),
             Status = status,
             CurrentFile = current_file,
             TotalDbCount = total_db_count,
@@ -753,7 +752,7 @@ public class SdkController: BaseController
 
         var callbackObject = new ScanDetectionCallbackDto
         {
-            Type = CallbackType.ScanDetection.ToString(),
+            Type = CallbackType.ScanDetectionCallback.ToString(),
             Path = path,
             Detection = virname,
             Md5 = md5,
@@ -777,7 +776,7 @@ public class SdkController: BaseController
 
         var callbackObject = new ScanDetectionCallbackDto
         {
-            Type = CallbackType.RealtimeDetection.ToString(),
+            Type = CallbackType.RealtimeDetectionCallback.ToString(),
             Path = path,
             Detection = virname,
             Md5 = md5,
@@ -800,7 +799,7 @@ public class SdkController: BaseController
 
         var callbackObject = new ScanDetectionCallbackDto
         {
-            Type = CallbackType.WebProtectionDetection.ToString(),
+            Type = CallbackType.WebProtectionDetectionCallback.ToString(),
             Path = path,
             Detection = virname,
             Md5 = md5,

@@ -15,7 +15,7 @@ using PRIBETIX.Domain.Update;
 using PRIBETIX.SDK;
 using PRIBETIX.Sciter.Helper;
 using PRIBETIX.Sciter.Objects;
-using PRIBETIX.Shared.Constants;
+using static PRIBETIX.Shared.Constants;
 using PRIBETIX.Shared.Extensions;
 using PRIBETIX.Shared.Helpers;
 using PRIBETIX.Shared.Logging;
@@ -264,7 +264,7 @@ namespace PRIBETIX.UI.Controller
             Logger.Info($"Application update check completed. Status: {args.Status}");
             switch (args.Status)
             {
-                case UpdateStatus.HasNewUpdate:
+                case UpdateStatus.UpdateAvailable:
                     Logger.Info($"A newer version is available. CurrentVersion: {Utils.GetVersionString()}, LatestVersion: {args.LatestVersionInfo.LatestVersion} " +
                         $"IsForcedUpdate: {args.LatestVersionInfo.IsForced}");
                     // A forced update is only logged here. The UI is still told about it just like
@@ -275,10 +275,10 @@ namespace PRIBETIX.UI.Controller
                     }
                     ScriptCall(new ScriptCallEventArgs("App.onAppUpdateChecked", args.ToSciterObject()));
                     break;
-                case UpdateStatus.UpToDate:
+                case UpdateStatus.UpdateNotAvailable:
                     ScriptCall(new ScriptCallEventArgs("App.onAppUpdateChecked", args.ToSciterObject()));
                     break;
-                case UpdateStatus.Failed:
+                case UpdateStatus.UpdateCheckFailed:
                     ScriptCall(new ScriptCallEventArgs("App.onPopupMessageBox", new MessageBoxDto()
                     {
                         Type = MessageType.Warning,

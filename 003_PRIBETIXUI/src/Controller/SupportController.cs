@@ -54,7 +54,7 @@ namespace PRIBETIX.UI.Controller
 
             // The "sending" notification is removed only in OnSubmitCompleted. If Send throws
             // before that event fires, the notification stays on the stack.
-            NotificationStack.Push(NotificationType.SupportSending);
+            NotificationStack.Push(NotificationType.FeedbackSending);
 
             // Contact details are saved before sending, so they are kept and fill the form again
             // even if the send fails.
@@ -123,8 +123,8 @@ namespace PRIBETIX.UI.Controller
         public void OnSubmitCompleted(object sender, bool arg)
         {
             Logger.Info("Support request submit completed...");
-            NotificationStack.Pop(NotificationType.SupportSending);
-            NotificationStack.Push(NotificationType.SupportSent);
+            NotificationStack.Pop(NotificationType.FeedbackSending);
+            NotificationStack.Push(NotificationType.FeedbackSent);
         }
 
         public override SciterValue OnEvent(string route, SciterValue[] args)

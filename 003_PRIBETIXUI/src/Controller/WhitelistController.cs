@@ -5,7 +5,7 @@ using PRIBETIX.Domain.Notification;
 using PRIBETIX.Sciter.Helper;
 using PRIBETIX.Sciter.Objects;
 using PRIBETIX.SDK;
-using PRIBETIX.Shared.Constants;
+using static PRIBETIX.Shared.Constants;
 using PRIBETIX.Shared.Extensions;
 using PRIBETIX.Shared.Logging;
 using PRIBETIX.UI.Services;

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using PRIBETIX.Domain.Config;
 using PRIBETIX.Domain.Models;
 using PRIBETIX.Domain.Net;
-using PRIBETIX.Domain.Net.Events;
 using PRIBETIX.Domain.Utils;
 using PRIBETIX.Shared.Extensions;
 using PRIBETIX.Shared.Logging;
@@ -29,7 +28,7 @@ internal class CloudReporter
                     URLBuilder.AddVersionString(
                         URLBuilder
                             .AddQueryParam(URLBuilder.BuildCloudTelemetryProviderURL(Registry.App.Cloud.GenericStatsURL), "reportType",
-                                ((int)ReportType.Installation).ToString()))));
+                                ((int)ReportType.InstallationReport).ToString()))));
 
         try
         {
@@ -58,7 +57,7 @@ internal class CloudReporter
                             URLBuilder.AddIsBeta(
                                 URLBuilder.AddVersionString(
                                     URLBuilder.AddQueryParam(URLBuilder.BuildCloudTelemetryProviderURL(Registry.App.Cloud.GenericStatsURL), "reportType",
-                                        ((int)ReportType.Uninstallation).ToString())))))));
+                                        ((int)ReportType.UninstallationReport).ToString())))))));
 
         try
         {
@@ -131,7 +130,7 @@ internal class CloudReporter
                     URLBuilder.AddIsLicensed(
                         URLBuilder.AddVersionString(
                             URLBuilder.AddQueryParam(URLBuilder.BuildCloudTelemetryProviderURL(Registry.App.Cloud.GenericStatsURL), "reportType",
-                                ((int)ReportType.RealtimeReport).ToString())))));
+                                ((int)ReportType.RealtimeDetection).ToString())))));
 
         if (realtimeReport.IsNull())
         {

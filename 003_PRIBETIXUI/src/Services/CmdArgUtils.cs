@@ -26,7 +26,7 @@ internal class CmdArgUtils
     {
         Logger.Info("================= Running command {0} =================", GetAllCmdArgsInOneString());
         Program.SetExitCode(1);
-        Proxy.App.Run("Proxy Authentication Required!");
+        Application.Proxy.App.Run("Proxy Authentication Required!");
     }
 
     public static int RunUpdater()
@@ -192,13 +192,16 @@ internal class CmdArgUtils
     public static void CreateOrShowRunningUIInstance(string command)
     {
         Logger.Info("================= Running command {0} =================", command);
-        var mutexAccessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-            MutexRights.FullControl, AccessControlType.Allow);
-        var mutexSecurity = new MutexSecurity();
-        mutexSecurity.AddAccessRule(mutexAccessRule);
         bool firstTimeRun;
         var mutex = new Mutex(false, "{87F54F52-1D9C-4A14-B23F-1995A1FBEEFE}", out firstTimeRun);
-        mutex.SetAccessControl(mutexSecurity);
+        if (OperatingSystem.IsWindows())
+        {
+            var mutexAccessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                MutexRights.FullControl, AccessControlType.Allow);
+            var mutexSecurity = new MutexSecurity();
+            mutexSecurity.AddAccessRule(mutexAccessRule);
+            mutex.SetAccessControl(mutexSecurity);
+        }
 
         bool ownsMutex = mutex.WaitOne(TimeSpan.Zero, true);
         if (ownsMutex || HasCommandlineArg("/FORCEINSTANCE"))
@@ -245,7 +248,7 @@ internal class CmdArgUtils
         }
         catch (Exception ex)
         {
-            Error.App.Run(new FatalErrorArgs("Watchdog Anti-Virus - Cannot run application!", ex));
+            Application.Error.App.Run(new FatalErrorArgs("Watchdog Anti-Virus - Cannot run application!", ex));
         }
     }
 }

@@ -6,7 +6,6 @@ using PRIBETIX.Domain.Config;
 using PRIBETIX.Domain.Encryption;
 using PRIBETIX.Domain.Models;
 using PRIBETIX.Domain.Net;
-using PRIBETIX.Domain.Net.Events;
 using PRIBETIX.Domain.Rebrands;
 using PRIBETIX.Domain.Utils;
 using PRIBETIX.Shared;

@@ -78,6 +78,7 @@ namespace PRIBETIX.UI.Application.Error
                                                              Constants.Sdk.REPORTS_DIR);
 
                 ErrorReporter reporter = new ErrorReporter(OnProxyAuthRequired, data, logCollector);
+                reporter.Submit();
             }
             catch (Exception ex)
             {

@@ -1,0 +1,16 @@
+using PRIBETIX.UI.Services;
+
+namespace PRIBETIX.UI.BackgroundTasks;
+
+/// <summary>
+/// After a failed request: checks the connection every minute; the connection's return ends it.
+/// </summary>
+public class ConnectionCheckTask
+{
+    public int Run()
+    {
+        using var client = ConnectionChecker.Connect();
+        client.CheckInternetConnection();
+        return 60000;
+    }
+}
