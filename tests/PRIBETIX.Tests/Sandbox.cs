@@ -10,7 +10,22 @@ public sealed class Sandbox : IDisposable
     public string Home { get; } = Directory.CreateTempSubdirectory("pribetix-test-").FullName;
     public string LocalAppData { get; }
 
-    public Sandbox() => LocalAppData = Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
+    /// <summary>
+    /// Also holds the engine's partner id in the registry stand-in, as the installer leaves it.
+    /// </summary>
+    public Sandbox()
+    {
+        LocalAppData = Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
+        Write(".local/share/Registry/HKEY_LOCAL_MACHINE/SOFTWARE/WSDKGlobalReg/PartnerId", "sz:2");
+    }
+
+    public string Settings(string key, string value) => Read(Path.Combine(".local/share/Registry/HKEY_LOCAL_MACHINE/SOFTWARE/Watchdog Anti-Virus", key, value));
+
+    public string Read(string relativePath)
+    {
+        var path = Path.Combine(Home, relativePath);
+        return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
+    }
 
     public string Write(string relativePath, string text)
     {
