@@ -51,8 +51,10 @@ namespace DALMEVIA.WebContent
                 var environment = await CoreWebView2Environment.CreateAsync(null, options.UserDataFolder);
                 controller = await environment.CreateCoreWebView2ControllerAsync(options.Owner);
             }
-            catch (Exception ex) when (ex is WebView2RuntimeNotFoundException or DllNotFoundException or EntryPointNotFoundException or PlatformNotSupportedException or System.Runtime.InteropServices.COMException)
+            catch (Exception)
             {
+                // Whatever stops the runtime from being created (no runtime, no loader, no COM) leaves
+                // the dialog unavailable.
                 return new WebContentResult(WebContentOutcome.Unavailable);
             }
 
