@@ -398,6 +398,9 @@ public class UpdateManager
                 fStream.Write(file, 0, file.Length);
             }
 
+            // A setup is a program: outside Windows it runs only with its execute bit set.
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(setupfullPath, File.GetUnixFileMode(setupfullPath) | UnixFileMode.UserExecute);
+
             return true;
         }
         catch (Exception exc)
