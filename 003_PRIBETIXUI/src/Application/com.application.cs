@@ -679,6 +679,7 @@ namespace PRIBETIX.UI.Application
 
         private void SendInstallationStats(object state)
         {
+            new PRIBETIX.UI.Services.CloudReporter(OnProxyAuthRequired).SendInstallationStats();
         }
 
         private void SetSdkSettings(PRIBETIX.SDK.SDKManager sdkManager = null)
