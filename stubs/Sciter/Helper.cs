@@ -50,7 +50,7 @@ namespace PRIBETIX.Sciter.Helper
             if (value == null || value.Token.Type == JTokenType.Null) return false;
             try
             {
-                result = value.Token.ToObject<T>();
+                result = value.Token.ToObject<T>(Reader);
                 return true;
             }
             catch (Exception ex) when (ex is JsonException || ex is ArgumentException || ex is FormatException || ex is InvalidCastException)
@@ -58,6 +58,19 @@ namespace PRIBETIX.Sciter.Helper
                 return false;
             }
         }
+
+        /// <summary>An exception comes back from the page in the shape ToSciterObject gave it: its message.</summary>
+        private sealed class ExceptionReader : JsonConverter<Exception>
+        {
+            public override bool CanWrite => false;
+
+            public override Exception ReadJson(JsonReader reader, Type objectType, Exception existingValue, bool hasExistingValue, JsonSerializer serializer) =>
+                reader.TokenType == JsonToken.Null ? null : new Exception((string)JObject.Load(reader)["Message"]);
+
+            public override void WriteJson(JsonWriter writer, Exception value, JsonSerializer serializer) => throw new NotSupportedException();
+        }
+
+        private static readonly JsonSerializer Reader = JsonSerializer.Create(new JsonSerializerSettings { Converters = { new ExceptionReader() } });
 
         /// <summary>Reads the first argument, a JSON array, as a list of T.</summary>
         public static bool TryParseToObjectList<T>(this SciterValue[] args, out List<T> result)
