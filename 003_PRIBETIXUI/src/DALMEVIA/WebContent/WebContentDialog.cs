@@ -51,7 +51,7 @@ namespace DALMEVIA.WebContent
                 var environment = await CoreWebView2Environment.CreateAsync(null, options.UserDataFolder);
                 controller = await environment.CreateCoreWebView2ControllerAsync(options.Owner);
             }
-            catch (Exception ex) when (ex is WebView2RuntimeNotFoundException or DllNotFoundException or EntryPointNotFoundException or PlatformNotSupportedException or System.Runtime.InteropServices.COMException)
+            catch (Exception ex) when (ex is WebView2RuntimeNotFoundException or DllNotFoundException or EntryPointNotFoundException or PlatformNotSupportedException or System.Runtime.InteropServices.COMException or System.Runtime.InteropServices.MarshalDirectiveException)
             {
                 return new WebContentResult(WebContentOutcome.Unavailable);
             }
