@@ -1,7 +1,8 @@
 /* Stands in for Windows' user32.dll (STANDINS.md section 5): registered window messages.
  * RegisterWindowMessageW gives every process the same number for a name (a hash, 0xC000-0xFFFF);
- * PostMessageW(HWND_BROADCAST, ...) sends a datagram to each process's socket in /tmp/user32.<uid>/
- * (removing stale ones); GetMessageW binds this process's socket there and blocks until one arrives. */
+ * PostMessageW(HWND_BROADCAST, ...) sends a datagram to each process's socket in /tmp/user32.<uid>.<session>/
+ * (removing stale ones); GetMessageW binds this process's socket there and blocks until one arrives. As on
+ * Windows (one desktop) and as .NET's named mutex, a broadcast reaches the processes of the same session. */
 #include <dirent.h>
 #include <errno.h>
 #include <stdint.h>
@@ -23,7 +24,7 @@ static struct sockaddr_un self;
 
 static void folder(char *buf, size_t n)
 {
-    snprintf(buf, n, "/tmp/user32.%u", (unsigned)getuid());
+    snprintf(buf, n, "/tmp/user32.%u.%d", (unsigned)getuid(), (int)getsid(0));
     mkdir(buf, 0700);
 }
 

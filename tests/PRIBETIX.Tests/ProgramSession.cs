@@ -21,6 +21,7 @@ public sealed class ProgramSession : IDisposable
     private readonly Process _process;
     private readonly BlockingCollection<string> _lines = new();
     public List<string> Output { get; } = new();
+    public bool HasExited => _process.HasExited;
 
     public ProgramSession(Sandbox sandbox, string arguments = "")
     {
