@@ -105,8 +105,9 @@ public class CommandLineTests
         using var sandbox = new Sandbox();
         using var first = new ProgramSession(sandbox, "/SCHSCAN").CloseErrorWindows();
         first.WaitFor(line => line.StartsWith("App.onBroadcastXWndMsg [\"schscan\""));
-        first.WaitFor(line => line == "App.onNotificationPush [\"ScheduledScan\"]");
-        first.WaitFor(line => line.StartsWith("App.onScanStatus [{\"Status\":4,"));
+        // The notification is pushed after the scan starts, before or after it finishes.
+        first.WaitFor(_ => first.Output.Contains("App.onNotificationPush [\"ScheduledScan\"]") &&
+                           first.Output.Any(line => line.StartsWith("App.onScanStatus [{\"Status\":4,")));
         first.Call("Sdk.ScanReset");
 
         using (var second = new ProgramSession(sandbox, "/SCHSCAN"))
