@@ -1,5 +1,5 @@
 using System.Drawing;
-using static PRIBETIX.Domain.Config.Registry;
+using PRIBETIX.Domain.Config.Registry;
 using PRIBETIX.Domain.Enums;
 using PRIBETIX.Domain.Notification;
 using PRIBETIX.Domain.Rebrands;
