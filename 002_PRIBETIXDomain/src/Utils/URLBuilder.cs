@@ -1,7 +1,6 @@
 using PRIBETIX.Domain.Enums;
 using PRIBETIX.Domain.License;
 using PRIBETIX.Shared.Exceptions;
-using PRIBETIX.Shared.Helpers;
 using PRIBETIX.Domain.Config;
 
 namespace PRIBETIX.Domain.Utils;
