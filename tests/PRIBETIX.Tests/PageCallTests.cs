@@ -287,6 +287,8 @@ public sealed class PageCallTests : IDisposable
         // The new window, started with /CHANGELANG, shares this one's console.
         _program.Send("Host.SetLanguage [\"de-DE\"]");
         Until(() => Log("Watchdog Anti-Virus/app.log").Contains("EXIT PROCESS 0"));
+        // Until the old window has gone, its stdin reader could take the new window's lines.
+        Until(() => _program.HasExited);
         Assert.Equal("sz:de-DE", _sandbox.Settings("Settings", "ActiveLanguage"));
         _program.CloseErrorWindows();
         Assert.Contains("/CHANGELANG", Log("Watchdog Anti-Virus/app.log"));
