@@ -97,6 +97,8 @@ public class CloudRuleTests : IClassFixture<Cloud>
         manager.Answer(null, LicenseActor.User);
         manager.Answer(new LicenseInfo { Key = "NEW-KEY", Status = LicenseStatus.NotFound }, LicenseActor.User);
         Assert.Single(calls);
+        manager.Answer(new LicenseInfo { Key = "NEW-KEY", Status = LicenseStatus.CountryRestriction, NotificationUrl = "http://notify.example" }, LicenseActor.User);
+        Assert.Contains("\"Caption\":\"License Restricted\"", calls[1]);
         Assert.Equal("OLD-KEY", Registry.App.License.Key);
         Assert.NotEqual(LicenseStatus.Activated, Registry.App.License.Status);
     }

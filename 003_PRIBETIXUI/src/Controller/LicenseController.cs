@@ -49,7 +49,7 @@ public class LicenseController : BaseController
 
     /// <summary>
     /// Handles every licence check result, not only activations; pop-ups for a failed request
-    /// appear only when the actor is Activate.
+    /// appear only when the actor is User.
     /// </summary>
     public void OnLicenseCheckCompleted(object? sender, LicenseCheckResultArgs args)
     {
@@ -253,7 +253,7 @@ public class LicenseController : BaseController
 
     /// <summary>
     /// Maps status and remaining days to a notification, for example Activated with 5 days left
-    /// gives SubscriptionExpire, or FreeTrialExpire for a trial.
+    /// gives LicenseRemaining, or TrialRemaining for a trial.
     /// </summary>
     private NotificationType GetLicenseNotificationType(LicenseStatus status, int remainingDays)
     {
@@ -392,7 +392,7 @@ public class LicenseController : BaseController
                 IsLarge = false
             };
         }
-        else if (status == LicenseStatus.NotFound)
+        else if (status == LicenseStatus.InvalidProduct)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -416,7 +416,7 @@ public class LicenseController : BaseController
                 IsLarge = false
             };
         }
-        else if (status == LicenseStatus.InvalidProduct)
+        else if (status == LicenseStatus.DiscontinuedProduct)
         {
             popupMessageBox = new MessageBoxDto
             {
@@ -428,7 +428,7 @@ public class LicenseController : BaseController
                 IsLarge = false
             };
         }
-        else if (status == LicenseStatus.Suspended)
+        else if (status == LicenseStatus.CountryRestriction)
         {
             popupMessageBox = new MessageBoxDto
             {
