@@ -126,6 +126,8 @@ public sealed class PageCallTests : IDisposable
 
         foreach (var (call, value) in new[] { ("Realtime", "RealtimeProtection"), ("CloudScanner", "CloudScanner"), ("WebProtection", "WebProtection"), ("AutoUpload", "AutoUpload"), ("AutoUpdate", "AutoUpdate") })
             Assert.Equal(Call("Sdk.Toggle" + call) == "true" ? "dword:1" : "dword:0", _sandbox.Settings("Settings", value));
+        Call("Sdk.ToggleAutoUpdate");
+        Assert.Contains("wsdk_auto_update_enable: 900", Log("WSDK/Logs/w.log"));
 
         Call("Sdk.CheckDbUpdate");
         WaitFor("App.onUpdateSdkProgress [{\"Status\":4");

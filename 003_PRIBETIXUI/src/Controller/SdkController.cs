@@ -229,7 +229,7 @@ public class SdkController: BaseController
                     CloudUpload = Registry.App.Settings.AutoUpload
                 };
 
-                // A null or empty path list means a system scan, reported as QUICK. Type is
+                // A null or empty path list means a system scan. Type is
                 // assigned on the worker thread, so it changes only once the thread actually runs.
                 if (normalizedPaths == null || normalizedPaths.Length == 0)
                 {
@@ -425,12 +425,22 @@ public class SdkController: BaseController
     private bool EnableAutoUpdate()
     {
         Logger.Info("Enabling auto update...");
+        if (!_sdkManager.EnableAutoUpdate(DbUpdateCallback, (Registry.App.Sdk.UpdateInterval ?? 900000) / 1000))
+        {
+            Logger.Error("Failed to enable auto update.");
+            return false;
+        }
         return true;
     }
 
     private bool DisableAutoUpdate()
     {
         Logger.Info("Disabling auto update...");
+        if (!_sdkManager.DisableAutoUpdate())
+        {
+            Logger.Error("Failed to disable auto update.");
+            return false;
+        }
         return true;
     }
 
@@ -574,8 +584,8 @@ public class SdkController: BaseController
     }
 
     /// <summary>
-    /// EnableAutoUpdate and DisableAutoUpdate always return true, so this always persists the
-    /// requested or flipped value.
+    /// This follows the same rules as ToggleRealtime: the value is persisted only after the engine
+    /// call succeeds.
     /// </summary>
     public bool ToggleAutoUpdate(bool? newState = null)
     {
