@@ -10,7 +10,7 @@ public class ConnectionCheckTask
     public int Run()
     {
         using var client = ConnectionChecker.Connect();
-        client.CheckInternetConnection();
+        if (client.CheckInternetConnection()) BackgroundWorker.RemoveWork(Run);
         return 60000;
     }
 }
