@@ -345,9 +345,9 @@ static void *scan_main(void *arg) {
     }
     if (!missing) { code = stop ? CANCELLED : FINISHED; report(s, total, done, clean, det); }
     wlog("scan %s: %d of %d files, %d detected", code == FINISHED ? "finished" : code == FAILED ? "failed" : "cancelled", done, total, det);
+    running = 0;
     status(s, code, "", total, done, clean, det);
     vfree(&s->roots), vfree(&s->files), vfree(&s->white), vfree(&s->black), vfree(&s->found), free(s);
-    running = 0;
     return NULL;
 }
 

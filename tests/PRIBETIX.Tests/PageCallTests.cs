@@ -81,13 +81,13 @@ public sealed class PageCallTests : IDisposable
         Open();
 
         Assert.Equal([eicar], Scan(_data));
-        Assert.StartsWith("sz:", _sandbox.Settings("Settings", "LastScan"));
-        Assert.Contains("\"ReportType\":\"Custom Scan\",\"ScanResult\":\"Infected\"", Call("Reports.List"));
-
+        // Started at once after the last one's end and reset, the next scan is not refused.
         var from = _program.Output.Count;
         Call("Sdk.ScanSystem");
         WaitFor("App.onScanStatus [{\"Status\":4");
         Assert.Equal([eicar], Detections(from));
+        Assert.StartsWith("sz:", _sandbox.Settings("Settings", "LastScan"));
+        Assert.Contains("\"ReportType\":\"Custom Scan\",\"ScanResult\":\"Infected\"", Call("Reports.List"));
         // A scan never reset blocks the next one; a reset lets it start.
         Call("Sdk.ScanCustom", List(Uri(_data)));
         Assert.Equal(2, Log("WSDK/Logs/w.log").Split("started").Length - 1);
