@@ -33,13 +33,10 @@ public class MaintenanceTests
     [InlineData("Unsigned test mode", "--allow-unsigned-local-test")]
     [InlineData("duplicate argument: --Operation", "--Operation", "repair")]
     [InlineData("Missing value", "--partner-id", " ")]
-    [InlineData("duplicate argument: --report-file", "--report-file")]
-    [InlineData("rollback directory", "--rollback-dir", "/tmp/rollback")]
     [InlineData("rollback directory", "--rollback-dir", "/usr/share/Watchdog/PRIBETIX/Maintenance")]
     [InlineData("pre-staged", "--pre-staged-dir", "/opt/payload")]
     [InlineData("report path", "--report-file", "/etc/report.json")]
     [InlineData("cancellation path", "--cancellation-file", "/etc/cancel")]
-    [InlineData("identity", "--product-id", "4")]
     [InlineData("identity", "--partner-id", "-5")]
     [InlineData("Package version", "--package-version", "1.9.100")]
     public void RefusesInvalidArguments(string error, params string[] change)

@@ -86,6 +86,7 @@ public class CloudJobTests : IClassFixture<Cloud>
 
         program.Call("License.Activate", "[\"KEY-1\"]");
         Assert.Contains("\"Caption\":\"License Activation Error\"", program.WaitFor(line => line.StartsWith("App.onPopupMessageBox")));
+        Assert.Contains("key=KEY-1", WaitForText(sandbox, "Watchdog Anti-Virus/app.log", "key=KEY-1"));
         Assert.Contains("\"Status\":\"Unknown\"", program.Call("License.Get"));
         program.Call("License.BuyNow");
         Assert.Contains("purchase=1", WaitForText(sandbox, "opened-urls.log", "purchase=1"));
@@ -140,7 +141,7 @@ public class CloudJobTests : IClassFixture<Cloud>
         program.Call("Quarantine.Report", $"[{program.Call("Quarantine.List")}]");
         program.Exit();
 
-        Assert.All(_cloud.WaitFor("/fp", reports + 2)[reports..], request => Assert.Contains("\"name\":\"fp\"", request));
+        Assert.Equal(2, _cloud.WaitFor("/fp", reports + 2)[reports..].Count(request => request.Contains("\"name\":\"fp\"")));
     }
 
     [Fact]

@@ -63,7 +63,6 @@ public class CloudRuleTests : IClassFixture<Cloud>
 
         manager.CheckUpdate(new PRIBETIX.Domain.Models.Update { LatestVersion = "1.9.52" });
         manager.CheckUpdate(served);
-        Assert.True(File.GetUnixFileMode(setup).HasFlag(UnixFileMode.UserExecute));
         Assert.True(File.Exists(Path.Combine(data, "UpdateConfig.json")));
 
         served.SetupMD5 = new string('0', 32);

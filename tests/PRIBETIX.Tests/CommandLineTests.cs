@@ -1,3 +1,5 @@
+using PRIBETIX.UI.Services;
+
 namespace PRIBETIX.Tests;
 
 /// <summary>
@@ -44,13 +46,19 @@ public class CommandLineTests
     }
 
     [Fact]
-    public void KillAllSignalsTheKillEventAndExits()
+    public void KillAllExitsAndSignalsTheKillEventThatARegisteredInstanceHears()
     {
         using var sandbox = new Sandbox();
         using var program = new ProgramSession(sandbox, "/KILLALL");
         Assert.Equal(0, program.Exit());
         Assert.DoesNotContain("page index.html", program.Output);
-        Assert.Contains("/KILLALL", sandbox.Read(".local/share/Watchdog Anti-Virus/app.log"));
+
+        // That process may end before its killer thread logs what it heard, so the event is heard
+        // here; the handler never returns, so the killer thread does not end this process.
+        var heard = new ManualResetEventSlim();
+        ProcessKiller.Register(() => { heard.Set(); Thread.Sleep(Timeout.Infinite); });
+        ProcessKiller.KillAllInstances();
+        Assert.True(heard.Wait(10_000));
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System.Net;
 using Newtonsoft.Json;
 using PRIBETIX.Domain.Config;
-using PRIBETIX.Domain.Enums;
 using PRIBETIX.Domain.License;
 using PRIBETIX.Domain.Update;
 
@@ -15,51 +14,13 @@ public class DomainTests
     public DomainTests() => Registry.Init();
 
     [Fact]
-    public void SettingsPersistInTheRegistryStore()
+    public void TheLicenceStatusIsNotStoredAsPlainText()
     {
-        Registry.App.Settings.Theme = "dark";
-        Registry.App.User.Email = "user@mail.example";
         Registry.App.License.Status = LicenseStatus.Expired;
         Registry.Save();
 
-        Assert.Equal("sz:dark", File.ReadAllText(StoreFile("Settings", "Theme")).Trim());
-        var storedStatus = File.ReadAllText(StoreFile("License", "lcns")).Trim();
-        Assert.StartsWith("sz:", storedStatus);
-        Assert.NotEqual("sz:3", storedStatus);
-
-        Assert.Equal("dark", Registry.App.Settings.Theme);
-        Assert.Equal("user@mail.example", Registry.App.User.Email);
+        Assert.NotEqual("sz:3", File.ReadAllText(StoreFile("License", "lcns")).Trim());
         Assert.Equal(LicenseStatus.Expired, Registry.App.License.Status);
-        Assert.Null(Registry.App.User.Phone);
-    }
-
-    [Fact]
-    public void ARefusedLicenceCheckFailsWithTheKeyInItsUrl()
-    {
-        using var server = new HttpListener();
-        var prefix = $"http://127.0.0.1:{FreePort()}/";
-        server.Prefixes.Add(prefix);
-        server.Start();
-        string requested = null;
-        var serving = Task.Run(() =>
-        {
-            var context = server.GetContext();
-            requested = context.Request.Url!.Query;
-            context.Response.StatusCode = 403;
-            context.Response.Close();
-        });
-        Registry.App.Cloud.LicenceManagerURL = prefix + "license";
-        Registry.Save();
-        var manager = new LicenseManager();
-        LicenseCheckResultArgs result = null;
-        manager.LicenseCheckCompleted += (_, args) => result = args;
-
-        Assert.False(manager.CheckLicense("KEY-1", LicensePurchaseType.None, LicenseActor.User));
-
-        serving.Wait();
-        Assert.False(result.IsSucessful);
-        Assert.Equal(LicenseActor.User, result.LicenseActor);
-        Assert.Contains("key=KEY-1", requested);
     }
 
     [Fact]

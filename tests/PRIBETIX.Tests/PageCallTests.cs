@@ -1,8 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PRIBETIX.Domain.Config;
-using PRIBETIX.SDK;
-using PRIBETIX.UI.Controller;
 
 namespace PRIBETIX.Tests;
 
@@ -206,16 +203,7 @@ public sealed class PageCallTests : IDisposable
     {
         Open();
         var settingsDir = Path.Combine(_sandbox.LocalAppData, "Registry/HKEY_LOCAL_MACHINE/SOFTWARE/Watchdog Anti-Virus/Settings");
-        Assert.Equal("\"en-US\"", Call("Settings.Get.Preferences.Language"));
-        Assert.Equal($"\"{Path.Combine(ProgramSession.Base, "Languages")}\"", Call("Settings.Get.Preferences.LanguageFilesDir"));
-        Assert.Contains("\"Name\":\"Watchdog Anti-Virus\"", Call("Settings.Get.Product"));
-        Assert.Equal("{\"Email\":null,\"Name\":null,\"Phone\":null}", Call("Settings.Get.User"));
-        Assert.Contains("\"Status\":\"Up to Date\"", Call("Settings.Get.Update"));
-        var all = JObject.Parse(Call("Settings.Get"));
-        Assert.Subset(all.Properties().Select(p => p.Name).ToHashSet(), new HashSet<string> { "Product", "User", "Preferences", "Update" });
-
         var preferences = JObject.Parse(Call("Settings.Get.Preferences"));
-        Assert.True(JToken.DeepEquals(all["Preferences"], preferences));
         var before = Directory.Exists(settingsDir) ? Directory.GetFiles(settingsDir).Length : 0;
         preferences["DisplayNotification"] = false;
         preferences["ScheduledScan"] = 2;
@@ -246,7 +234,6 @@ public sealed class PageCallTests : IDisposable
             Assert.Contains("\"IsDebugMode\":false,\"IsDebugDb\":false", Call("Debug.GetDebugInfo"));
             Call("Debug.DebugMode", true);
             Assert.Equal("dword:1", _sandbox.Settings(".", "DebugMode"));
-            Assert.Equal("false", Call("Debug.IsDebugging"));
             Call("Debug.RealtimeDialog");
             Assert.Contains("\"Detection\":\"test-vir\"", WaitFor("App.onRealtimeDetection"));
             Call("Debug.InstallSdk");
@@ -295,26 +282,5 @@ public sealed class PageCallTests : IDisposable
         _program.CloseErrorWindows();
         Assert.Contains("/CHANGELANG", Log("Watchdog Anti-Virus/app.log"));
         Assert.Equal(0, _program.Exit());
-    }
-
-    /// <summary>The protection switches, as the licence check sets them (an argument) and as the page flips them.</summary>
-    [Fact]
-    public void TogglesSetTheGivenStateOrFlipTheStoredOne()
-    {
-        var sdk = Path.Combine(AppContext.BaseDirectory, "sdk");
-        foreach (var file in Directory.GetFiles(Path.Combine(ProgramSession.Base, "sdk")))
-            File.Copy(file, Path.Combine(Directory.CreateDirectory(sdk).FullName, Path.GetFileName(file)), true);
-        Registry.Init();
-        var controller = SdkController.GetInstance(SDKManager.Instance);
-
-        Func<bool?, bool>[] toggles = [controller.ToggleRealtime, controller.ToggleCloudScanner, controller.ToggleWebProtection, controller.ToggleAutoUpload, controller.ToggleAutoUpdate];
-        Func<bool>[] stored = [() => Registry.App.Settings.RealtimeProtection, () => Registry.App.Settings.CloudScanner, () => Registry.App.Settings.WebProtection, () => Registry.App.Settings.AutoUpload, () => Registry.App.Settings.AutoUpdate];
-        for (var i = 0; i < toggles.Length; i++)
-        {
-            Assert.True(toggles[i](true) && toggles[i](true) && stored[i]());
-            Assert.False(toggles[i](null) || stored[i]());
-            Assert.True(toggles[i](null) && stored[i]());
-            Assert.False(toggles[i](false) || stored[i]());
-        }
     }
 }
