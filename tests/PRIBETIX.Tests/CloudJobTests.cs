@@ -139,9 +139,9 @@ public class CloudJobTests : IClassFixture<Cloud>
         program.Call("Sdk.ScanAction", $"[[{{\"Path\":\"{scanned}\",\"Detection\":\"X\",\"Md5\":\"0\",\"Action\":\"report\"}}]]");
         program.Call("Quarantine.Add", $"[\"{quarantined}\",\"X\"]");
         program.Call("Quarantine.Report", $"[{program.Call("Quarantine.List")}]");
-        program.Exit();
 
         Assert.Equal(2, _cloud.WaitFor("/fp", reports + 2)[reports..].Count(request => request.Contains("\"name\":\"fp\"")));
+        program.Exit();
     }
 
     [Fact]
