@@ -131,8 +131,8 @@ namespace PRIBETIX.SDK
         /// </summary>
         public override string ToString()
         {
-            // The output lists every field, APIKEY, ProxyUsername and ProxyPassword included, so
-            // logging this string writes those values in plain text. Each field goes on its own
+            // The output lists every field; APIKEY, ProxyUsername and ProxyPassword are masked, so
+            // logging this string writes none of those values. Each field goes on its own
             // line, and a leading CRLF starts the first one on a fresh line. A null string field
             // prints as an empty value and does not throw. The callback prints only its delegate
             // type name, not a target or address. Field names here are typed by hand. A rename or
@@ -140,7 +140,7 @@ namespace PRIBETIX.SDK
             // to match.
             return $"\r\n" +
                 $"  ExceptionCallback: {exception_callback}\r\n" +
-                $"  APIKEY: {APIKEY}\r\n" +
+                $"  APIKEY: {Mask(APIKEY)}\r\n" +
                 $"  UpdateServerDomain: {UpdateServerDomain}\r\n" +
                 $"  AVLowPriority: {AVLowPriority}\r\n" +
                 $"  AVHeuristicScan: {AVHeuristicScan}\r\n" +
@@ -155,8 +155,10 @@ namespace PRIBETIX.SDK
                 $"  CloudMaxHashPerRequest: {CloudMaxHashPerRequest}\r\n" +
                 $"  ProxyHost: {ProxyHost}\r\n" +
                 $"  ProxyPort: {ProxyPort}\r\n" +
-                $"  ProxyUsername: {ProxyUsername}\r\n" +
-                $"  ProxyPassword: {ProxyPassword}";
+                $"  ProxyUsername: {Mask(ProxyUsername)}\r\n" +
+                $"  ProxyPassword: {Mask(ProxyPassword)}";
+
+            static string Mask(string value) => string.IsNullOrEmpty(value) ? value : "********";
         }
     };
 

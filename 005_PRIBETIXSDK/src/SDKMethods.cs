@@ -51,7 +51,7 @@ namespace PRIBETIX.SDK
         /// the whole id and its terminator. [Out] copies the native contents back into the array
         /// after the call.
         /// </summary>
-        [DllImport(DDL_NAME, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(DDL_NAME, SetLastError = true, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         [DefaultDllImportSearchPaths(DllImportSearchPath.AssemblyDirectory)]
         [return: MarshalAs(UnmanagedType.I1)]
         internal static extern bool wsdk_get_unique_id([Out] char[] cuid);

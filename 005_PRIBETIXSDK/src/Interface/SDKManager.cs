@@ -15,6 +15,13 @@ namespace PRIBETIX.SDK.Interface
         private static readonly Object Lock = new();
 
         private static SDKManager _sdkManager = null;
+        // The engine calls these back after the call that handed them over has returned, so a
+        // field holds each one and the garbage collector cannot free it while the engine holds it.
+        private static SDKMethods.StatusCallback _scanStatusCallback = null;
+        private static SDKMethods.ScanCallback _scanDetectionCallback = null;
+        private static SDKMethods.ScanCallback _realtimeCallback = null;
+        private static SDKMethods.UpdateCallback _updateCallback = null;
+        private static SDKMethods.UpdateCallback _autoUpdateCallback = null;
 
         /// <summary>
         /// Private so that Instance is the only way to get an object.
@@ -171,6 +178,8 @@ namespace PRIBETIX.SDK.Interface
                 }
             }
 
+            _scanStatusCallback = status;
+            _scanDetectionCallback = callback;
             return SDKMethods.wsdk_scan_system(cloud_scan, status, callback);
         }
         /// <summary>
@@ -199,6 +208,8 @@ namespace PRIBETIX.SDK.Interface
 
             // The count comes from the array itself. A null pathList throws before the native
             // call, and three paths pass 3.
+            _scanStatusCallback = status;
+            _scanDetectionCallback = callback;
             return SDKMethods.wsdk_scan_path(pathList, pathList.Length, cloud_scan, status, callback);
         }
         /// <summary>
@@ -246,8 +257,8 @@ namespace PRIBETIX.SDK.Interface
         public bool EnableRealtime(GetDetectionEvent detectionCallback)
         {
             // Detections found by live protection arrive through this callback.
-            var callback = new SDKMethods.ScanCallback(detectionCallback.Invoke);
-            return SDKMethods.wsdk_enable_realtime(callback);
+            _realtimeCallback = new SDKMethods.ScanCallback(detectionCallback.Invoke);
+            return SDKMethods.wsdk_enable_realtime(_realtimeCallback);
         }
         /// <summary>
         /// 실시간 감시 비활성화
@@ -265,14 +276,14 @@ namespace PRIBETIX.SDK.Interface
         /// <returns></returns>
         public bool Update(GetUpdateEvent updateCallback)
         {
-            var callback = new SDKMethods.UpdateCallback(updateCallback.Invoke);
-            return SDKMethods.wsdk_update(callback);
+            _updateCallback = new SDKMethods.UpdateCallback(updateCallback.Invoke);
+            return SDKMethods.wsdk_update(_updateCallback);
         }
         public bool EnableAutoUpdate(GetUpdateEvent updateCallback, int interval)
         {
-            var callback = new SDKMethods.UpdateCallback(updateCallback.Invoke);
+            _autoUpdateCallback = new SDKMethods.UpdateCallback(updateCallback.Invoke);
             // interval is passed to the native side unchanged. It is not checked here.
-            return SDKMethods.wsdk_auto_update_enable(callback, interval);
+            return SDKMethods.wsdk_auto_update_enable(_autoUpdateCallback, interval);
         }
 
         /// <summary>
