@@ -16,7 +16,7 @@ namespace PRIBETIX.Shared.Extensions {
         public static bool IsLast<T>(this IEnumerable<T> items, T item) {
             T? lastItem = items.LastOrDefault();
             if (lastItem == null) return false;
-            return item.Equals(lastItem);
+            return lastItem.Equals(item);
         }
         public static void ForEach<T>(this IEnumerable<T> enumerable, Action<T> action) {
             foreach (T item in enumerable) {
