@@ -67,8 +67,10 @@ public class CloudRuleTests : IClassFixture<Cloud>
 
         served.SetupMD5 = new string('0', 32);
         manager.CheckUpdate(served);
+        Assert.False(File.Exists(Path.Combine(data, "UpdateConfig.json")));
         File.Delete(setup);
         manager.CheckUpdate(served);
+        Assert.False(File.Exists(Path.Combine(data, "UpdateConfig.json")));
 
         Assert.Equal(new[] { UpdateStatus.UpdateNotAvailable, UpdateStatus.UpdateAvailable, UpdateStatus.UpdateCheckFailed, UpdateStatus.UpdateCheckFailed }, results.Select(r => r.Status));
         Assert.True(results[2].IsVerificationError && results[3].IsVerificationError);

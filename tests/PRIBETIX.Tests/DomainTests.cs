@@ -39,6 +39,31 @@ public class DomainTests
         File.Delete(config);
     }
 
+    [Fact]
+    public void AProxyAuthenticationAnswerIsRetriedOnceWithTheProxyFromSettings()
+    {
+        var port = FreePort();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var requests = 0;
+        Task.Run(() =>
+        {
+            while (server.IsListening)
+            {
+                var context = server.GetContext();
+                Interlocked.Increment(ref requests);
+                context.Response.StatusCode = (int)HttpStatusCode.ProxyAuthenticationRequired;
+                context.Response.Close();
+            }
+        });
+
+        var posted = new PRIBETIX.Domain.Net.WebClient().PostJSONAsync($"http://127.0.0.1:{port}/stats", "{}");
+        Assert.True(posted.Wait(30_000), "the post did not end");
+        Assert.False(posted.Result.IsSuccessStatusCode);
+        Assert.Equal(2, requests);
+    }
+
     internal static int FreePort()
     {
         var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);

@@ -1285,11 +1285,11 @@ namespace PRIBETIX.Domain.Config
             if (StringExtensions.IsNullOrEmpty(Registry.App.Sdk.UpdateServerDomain))
                 Registry.App.Sdk.UpdateServerDomain = "http://sdk-update-server.vendor.example:443";
 
-            if (Registry.App.Sdk.AVMaxFileSize.IsNull())
+            if (Registry.App.Sdk.AVMaxFileSize == 0)
                 Registry.App.Sdk.AVMaxFileSize = 52428800u;
 
 
-            if (Registry.App.Sdk.AVRealtimeMaxFileSize.IsNull())
+            if (Registry.App.Sdk.AVRealtimeMaxFileSize == 0)
                 Registry.App.Sdk.AVRealtimeMaxFileSize = 123u;
 
             if (Registry.App.Sdk.UpdateInterval == null)
@@ -1327,17 +1327,18 @@ namespace PRIBETIX.Domain.Config
         private const string DEFAULT_VALUE = "(default)";
         public static bool Save()
         {
+            bool saved = true;
             lock (_mutex)
             {
                 foreach (var item in _itemsToBeSaved)
                 {
-                    WriteValue(item.KeyName, item.ValueName, item.Value);
+                    saved &= WriteValue(item.KeyName, item.ValueName, item.Value);
                 }
 
                 _itemsToBeSaved.Clear();
             }
 
-            return true;
+            return saved;
         }
 
         private class RegistryInfo
@@ -1388,15 +1389,17 @@ namespace PRIBETIX.Domain.Config
             return default(T)!;
         }
 
-        private static void WriteValue(string keyName, string valueName, object value)
+        private static bool WriteValue(string keyName, string valueName, object value)
         {
             try
             {
                 Microsoft.Win32.Registry.SetValue(keyName, valueName, value);
+                return true;
             }
             catch (Exception ex)
             {
                 Logger.Fatal(ex, "An error occurred while setting registry value. KeyName: {0}, ValueName:{1}, Value: {2}", keyName, valueName, value == null ? "" : value);
+                return false;
             }
         }
 

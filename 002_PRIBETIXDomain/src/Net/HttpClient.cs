@@ -44,7 +44,9 @@ namespace PRIBETIX.Domain.Net
 				else
 				{
 					// A non-success status is not a connectivity failure, so neither connection
-					// event is raised.
+					// event is raised. A proxy's 407 is retried as in HandleWebExceptionAsync.
+					if (response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired && ProxyAuthRequired != null && ProxyAuthRequired.Invoke())
+						return await GetDataAsync(address);
 					return HttpResponse.CreateError(response.StatusCode, new Exception(response.ReasonPhrase));
 				}
 			}
@@ -77,6 +79,8 @@ namespace PRIBETIX.Domain.Net
 				}
 				else
 				{
+					if (response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired && ProxyAuthRequired != null && ProxyAuthRequired.Invoke())
+						return await PostJSONAsync(address, json);
 					return HttpResponse.CreateError(response.StatusCode, new Exception(response.ReasonPhrase));
 				}
 			}
@@ -96,9 +100,9 @@ namespace PRIBETIX.Domain.Net
 			Logger.Error(ex, errorLogMsg);
 			if (ProxyAuthRequired != null)
 			{
-				// The retry happens only for a proxy name resolution failure wrapped as a
-				// WebException.
-				if (ex.InnerException is WebException webException && webException.Status == WebExceptionStatus.ProxyNameResolutionFailure)
+				// The retry happens only when the proxy asks for authentication (407), as a failed
+				// tunnel to it reports.
+				if (ex.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
 				{
 					Logger.Info("Proxy authentication required. Retrying...");
 					if (ProxyAuthRequired.Invoke())

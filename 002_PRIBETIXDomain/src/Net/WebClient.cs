@@ -219,10 +219,13 @@ namespace PRIBETIX.Domain.Net
             {
                 // Passed in the user state together with the address so that the completion
                 // handler signals this exact wait.
-                var resetEvent = new AutoResetEvent(false);
+                using var resetEvent = new AutoResetEvent(false);
                 Logger.Debug("Getting data from: {0}", address);
                 DownloadCompleted = onDownloadDataCompleted;
                 DownloadProgressChanged = onDownloadDataProgressChanged;
+                // Subscribed once per instance, however many downloads it makes.
+                webClient.DownloadDataCompleted -= DownloadDataCompleted;
+                webClient.DownloadProgressChanged -= DownloadDataProgressChanged;
                 webClient.DownloadDataCompleted += DownloadDataCompleted;
                 webClient.DownloadProgressChanged += DownloadDataProgressChanged;
                 webClient.DownloadDataAsync(new Uri(address), new { Address = address, Waiter = resetEvent });
@@ -230,7 +233,8 @@ namespace PRIBETIX.Domain.Net
                 // context. Calling this from a thread that owns such a context therefore keeps the
                 // wait from ending.
                 resetEvent.WaitOne();
-                OnInternetConnection();
+                // A failed download has raised its connection event in HandleWebException.
+                if (downloadedDataResponse.IsSuccessStatusCode) OnInternetConnection();
                 return downloadedDataResponse;
             }
             catch (WebException ex)
@@ -333,9 +337,9 @@ namespace PRIBETIX.Domain.Net
                 Logger.Info("Proxy authentication is required.");
                 var proxy = WebRequest.GetSystemWebProxy();
                 proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
-                // GetProxy returns the destination itself when the system would bypass the proxy,
-                // so the host and port saved below then name the target server.
-                var proxyUri = proxy.GetProxy(new Uri(address));
+                // GetProxy returns the destination itself, or null, when the system would bypass
+                // the proxy, so the host and port saved below then name the target server.
+                var proxyUri = proxy.GetProxy(new Uri(address)) ?? new Uri(address);
                 // Persisted on every 407, before any stage is chosen.
                 Registry.App.Proxy.Host = proxyUri.Host;
                 Registry.App.Proxy.Port = proxyUri.Port;
@@ -400,8 +404,8 @@ namespace PRIBETIX.Domain.Net
             return HttpResponse.CreateError(httpStatusCode, ex, rawResponse);
         }
         /// <summary>
-        /// Logs first, retries only on 407, and otherwise returns Unused whatever the HTTP status
-        /// was.
+        /// Logs first, retries once on 407 with the proxy from settings, and otherwise returns
+        /// Unused whatever the HTTP status was.
         /// </summary>
         private async Task<HttpResponse> HandleWebExceptionAsync(WebException ex, string address, string errorLogMsg, Func<Task<HttpResponse>> retryAction)
         {
@@ -411,9 +415,11 @@ namespace PRIBETIX.Domain.Net
             {
                 var httpWebResponse = ex.Response as HttpWebResponse;
 
-                if (httpWebResponse != null && httpWebResponse.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
+                if (httpWebResponse != null && httpWebResponse.StatusCode == HttpStatusCode.ProxyAuthenticationRequired && !settingsProxySet)
                 {
                     Logger.Info("Proxy authentication required. Retrying...");
+                    webClient.Proxy = GetProxyFromSettings(WebRequest.GetSystemWebProxy().GetProxy(new Uri(address)) ?? new Uri(address));
+                    settingsProxySet = true;
                     return await retryAction();
                 }
             }

@@ -48,6 +48,11 @@ namespace PRIBETIX.Domain.Rebrands
             }
         }
 
+        /// <summary>
+        /// A partner's resources hold an image as a bitmap or as the bytes of its file.
+        /// </summary>
+        private static Bitmap ToBitmap(object resource) => resource is byte[] bytes ? new Bitmap(new MemoryStream(bytes)) : (Bitmap)resource;
+
         public static class Global
         {
             public static int PartnerId => partnerInfo.PartnerId;
@@ -85,16 +90,16 @@ namespace PRIBETIX.Domain.Rebrands
         {
             public static Icon Icon                 => (Icon)resourceManager.GetObject("imgIcon");
             public static bool HasBackgroundImage   => partnerInfo.Design.FormBackgroundImg;
-            public static Bitmap BrandBadgeImage    => (Bitmap)resourceManager.GetObject(Config.Registry.App.Settings.Theme == "dark" ? "imgBrandBadge-DM" : "imgBrandBadge");
-            public static Bitmap PCImage            => (Bitmap)resourceManager.GetObject("imgPC");
-            public static Bitmap ShieldSafeImage    => (Bitmap)resourceManager.GetObject("imgShieldSafe");
-            public static Bitmap ShieldSafeWarnImage=> (Bitmap)resourceManager.GetObject("imgShieldWarn");
-            public static Bitmap ShieldDangerImage  => (Bitmap)resourceManager.GetObject("imgShieldDanger");
-            public static Bitmap PCInfectedImage    => (Bitmap)resourceManager.GetObject("imgPCInfected");
-            public static Bitmap AboutImage         => (Bitmap)resourceManager.GetObject(Config.Registry.App.Settings.Theme == "dark" ? "imgAbout-DM" : "imgAbout");
+            public static Bitmap BrandBadgeImage    => ToBitmap(resourceManager.GetObject(Config.Registry.App.Settings.Theme == "dark" ? "imgBrandBadge_DM" : "imgBrandBadge"));
+            public static Bitmap PCImage            => ToBitmap(resourceManager.GetObject("imgPC"));
+            public static Bitmap ShieldSafeImage    => ToBitmap(resourceManager.GetObject("imgShieldSafe"));
+            public static Bitmap ShieldSafeWarnImage=> ToBitmap(resourceManager.GetObject("imgShieldWarn"));
+            public static Bitmap ShieldDangerImage  => ToBitmap(resourceManager.GetObject("imgShieldDanger"));
+            public static Bitmap PCInfectedImage    => ToBitmap(resourceManager.GetObject("imgPCInfected"));
+            public static Bitmap AboutImage         => ToBitmap(resourceManager.GetObject(Config.Registry.App.Settings.Theme == "dark" ? "imgAbout_DM" : "imgAbout"));
             public static bool DarkModeDefault      => partnerInfo.Design.DarkModeDefault;
 
-            public static Bitmap BackgroundImage    => (Bitmap)resourceManager.GetObject("imgBackground");
+            public static Bitmap BackgroundImage    => ToBitmap(resourceManager.GetObject("imgBackground"));
 
             public static Color FormColor           => System.Drawing.ColorTranslator.FromHtml(Config.Registry.App.Settings.Theme == "dark" ? partnerInfo.Design.DarkMode.FormColor : partnerInfo.Design.LightMode.FormColor);
             public static Color TabBackColor        => System.Drawing.ColorTranslator.FromHtml(Config.Registry.App.Settings.Theme == "dark" ? partnerInfo.Design.DarkMode.TabBackColor : partnerInfo.Design.LightMode.TabBackColor);

@@ -68,6 +68,8 @@ public class UpdateManager
                 {
                     Logger.Error(new ArgumentException("Setup file MD5 is missing or corrupted!"),
                         "Update could not be verified!");
+                    // No update run may start an unverified setup.
+                    DeleteUpdateConfigIfExists(updateConfigFilePath);
                     OnUpdateChecked(new UpdateCheckedArgs
                     {
                         Status = UpdateStatus.UpdateCheckFailed,
@@ -93,6 +95,11 @@ public class UpdateManager
                         Status = UpdateStatus.UpdateAvailable,
                         LatestVersionInfo = latestVersionInfo
                     });
+                }
+                else
+                {
+                    // No update run may start a setup that is missing or unverified.
+                    DeleteUpdateConfigIfExists(updateConfigFilePath);
                 }
             }
         }
@@ -234,6 +241,7 @@ public class UpdateManager
                 {
                     Logger.Error(downloadResponse.Error, "Version {0} downloading has been failed.",
                         latestVersionInfo.LatestVersion);
+                    OnUpdateChecked(new UpdateCheckedArgs { Status = UpdateStatus.UpdateCheckFailed, LatestVersionInfo = latestVersionInfo });
                     return false;
                 }
 
