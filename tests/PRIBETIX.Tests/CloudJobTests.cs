@@ -100,15 +100,21 @@ public class CloudJobTests : IClassFixture<Cloud>
         using var sandbox = _cloud.Seeded();
         using var program = Pulled(sandbox);
         var attachment = sandbox.Write("note.txt", "what happened");
+        // An attachment named like a collected log.
+        var log = sandbox.Write("app.log", "what the log said");
 
-        program.Call("Support.Submit", $"[{{\"Email\":\"ann@mail.example\",\"Name\":\"Ann\",\"Phone\":\"1\",\"Attachment\":\"{attachment}\",\"Message\":\"help\"}}]");
-        program.WaitFor(line => line == "App.onNotificationPush [\"FeedbackSending\"]");
-        program.WaitFor(line => line == "App.onNotificationPush [\"FeedbackSent\"]");
+        foreach (var file in new[] { attachment, log })
+        {
+            program.Call("Support.Submit", $"[{{\"Email\":\"ann@mail.example\",\"Name\":\"Ann\",\"Phone\":\"1\",\"Attachment\":\"{file}\",\"Message\":\"help\"}}]");
+            program.WaitFor(line => line == "App.onNotificationPush [\"FeedbackSending\"]");
+            program.WaitFor(line => line == "App.onNotificationPush [\"FeedbackSent\"]");
+        }
         program.Exit();
 
-        var request = _cloud.Requests("/support").Last();
+        var request = _cloud.Requests("/support")[^2];
         Assert.Contains("\"name\":\"note.txt.gz\"", request);
         Assert.Contains("\"name\":\"app.log.gz\"", request);
+        Assert.Contains("\"name\":\"app.log.gz\"", _cloud.Requests("/support").Last());
         Assert.Equal("sz:ann@mail.example", sandbox.Settings("User", "Email"));
     }
 
@@ -122,9 +128,12 @@ public class CloudJobTests : IClassFixture<Cloud>
         program.Send("Debug.Crash []");
         var fatal = program.WaitFor(line => line.StartsWith("App.onFatalError "));
         program.Call("Host.ReportError", fatal["App.onFatalError ".Length..]);
+        program.Call("Host.ReportError", "[{\"CustomMessage\":\"The page failed.\"}]");
         program.Exit();
 
-        Assert.Contains("\"Id\":\"WDBG: Fatal requested.\"", _cloud.WaitFor("/error", reports + 1).Last());
+        var sent = _cloud.WaitFor("/error", reports + 2);
+        Assert.Contains("\"Id\":\"WDBG: Fatal requested.\"", sent[reports]);
+        Assert.Contains("\"Id\":\"The page failed.\"", sent.Last());
     }
 
     [Fact]

@@ -218,7 +218,7 @@ public sealed class PageCallTests : IDisposable
         var task = Path.Combine(_sandbox.LocalAppData, "Tasks", "AVScheduledScan.xml");
         Call("Settings.ScheduledScan", "2");
         Until(() => File.Exists(task));
-        Assert.Contains("<Arguments>/SCHSCAN</Arguments>", File.ReadAllText(task));
+        Assert.Equal("/SCHSCAN", System.Xml.Linq.XDocument.Load(task).Descendants().Single(e => e.Name.LocalName == "Arguments").Value);
         Call("Settings.ScheduledScan", "0");
         Until(() => !File.Exists(task));
     }

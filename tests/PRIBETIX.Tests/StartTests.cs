@@ -1,3 +1,5 @@
+using System.Xml.Linq;
+
 namespace PRIBETIX.Tests;
 
 /// <summary>
@@ -18,7 +20,12 @@ public class StartTests
         Assert.Contains("\"AppVersion\":\"1.9.52\"", program.Call("Settings.Get.Preferences"));
         Assert.Equal(0, program.Exit());
         Assert.Equal(ProgramSession.SignatureErrorWindows, program.Output.Count(line => line == "page dlg/errorbox.htm"));
-        Assert.Contains("wsdk_init", File.ReadAllText(Path.Combine(sandbox.LocalAppData, "WSDK", "Logs", "w.log")));
+        var engineLog = File.ReadAllText(Path.Combine(sandbox.LocalAppData, "WSDK", "Logs", "w.log"));
+        Assert.Contains("wsdk_init", engineLog);
+        Assert.Contains("wsdk_set_settings: AVMaxFileSize 52428800", engineLog);
+        // The tasks' XML reads as its declaration says (UTF-16).
+        foreach (var task in new[] { "AVSkipUAC", "AVUpdateCheck" })
+            Assert.NotNull(XDocument.Load(Path.Combine(sandbox.LocalAppData, "Tasks", task + ".xml")).Root);
     }
 
     [Fact]

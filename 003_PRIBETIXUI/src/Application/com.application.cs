@@ -302,7 +302,8 @@ namespace PRIBETIX.UI.Application
                             "</Task>"
                         );
 
-                        var dataBytes = Encoding.UTF8.GetBytes(data);
+                        // UTF-16 with its byte order mark, as the XML declaration says.
+                        var dataBytes = Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(data)).ToArray();
 
                         fs.Write(dataBytes, 0, dataBytes.Length);
                     }
@@ -376,7 +377,8 @@ namespace PRIBETIX.UI.Application
                         "</Actions>",
                         "</Task>"
                         );
-                        var dataBytes = Encoding.UTF8.GetBytes(data);
+                        // UTF-16 with its byte order mark, as the XML declaration says.
+                        var dataBytes = Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(data)).ToArray();
                         fs.Write(dataBytes, 0, dataBytes.Length);
                     }
                 }
@@ -588,7 +590,11 @@ namespace PRIBETIX.UI.Application
             }
             catch (Exception ex) when (ex is ArgumentException or UriFormatException) {
                 outcome = "Invalid";
-            } 
+            }
+            catch (Exception) {
+                // Nothing may escape this async void method: that would end the application.
+                outcome = DALMEVIA.WebContent.WebContentOutcome.Unavailable.ToString();
+            }
 
             PRIBETIX.Shared.Logging.Logger.Info("Web content dialog outcome: {0}", outcome);
             OnScriptCall(this, new ScriptCallEventArgs("App.onWebContentOutcome", new SciterValue(outcome)));

@@ -115,9 +115,11 @@ public class QuarantineController : BaseController
     /// </summary>
     private void Report(List<QUARANTINE_ITEM> reportObjectList)
     {
-        // Restore failures are not checked, so reporting and whitelisting go ahead for every item
-        // anyway.
-        Restore(reportObjectList);
+        // Items that could not be restored stay in quarantine: they are shown as failed, and are
+        // neither reported nor whitelisted.
+        var failedRestoreList = Restore(reportObjectList);
+        ShowFailure("Restore Failed", "The following item(s) could not be restored from quarantine. Please try again. If the problem continues, contact our Technical Support team for assistance.", failedRestoreList);
+        reportObjectList = reportObjectList.Where(item => !failedRestoreList.Contains(item.Path)).ToList();
 
         var fpObjectList = new List<FalsePositiveObject>();
 

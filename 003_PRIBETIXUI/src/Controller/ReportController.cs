@@ -63,18 +63,26 @@ public class ReportController : BaseController
 
             foreach (var file in reportFiles)
             {
-                using var reader = new StreamReader(file);
-                var report = (ScanReport)new JsonSerializer().Deserialize(reader, typeof(ScanReport));
-                if (report is not null)
+                // A report that cannot be read is left out; the others are still listed.
+                try
                 {
-                    var time = DateTimeOffset.FromUnixTimeSeconds(report.Time.StartTime);
-                    reports.Add(new ScanReportRowDto
+                    using var reader = new StreamReader(file);
+                    var report = (ScanReport)new JsonSerializer().Deserialize(reader, typeof(ScanReport));
+                    if (report is not null)
                     {
-                        FileName = Path.GetFileName(file),
-                        ReportTime = report.Time.StartTime,
-                        ReportType = report.ScanType == 1 ? "Custom Scan" : "System Scan",
-                        ScanResult = report.DetectionCount > 0 ? "Infected" : "Clean"
-                    });
+                        var time = DateTimeOffset.FromUnixTimeSeconds(report.Time.StartTime);
+                        reports.Add(new ScanReportRowDto
+                        {
+                            FileName = Path.GetFileName(file),
+                            ReportTime = report.Time.StartTime,
+                            ReportType = report.ScanType == 1 ? "Custom Scan" : "System Scan",
+                            ScanResult = report.DetectionCount > 0 ? "Infected" : "Clean"
+                        });
+                    }
+                }
+                catch (Exception exc)
+                {
+                    Logger.Error(exc, "An error occurred while reading scan report {0}.", file);
                 }
             }
         }

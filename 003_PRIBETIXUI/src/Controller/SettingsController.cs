@@ -339,7 +339,7 @@ namespace PRIBETIX.UI.Controller
 
             var updm = new UpdateManager();
             updm.ProxyAuthRequired += OnProxyAuthRequired;
-            AnalyticsService.GetInstance().SendEventAsync("pribetix_app_update_started ", new { currentVersion = Utils.GetVersionString(), updateVersion = Registry.App.Update.LatestVersion });
+            AnalyticsService.GetInstance().SendEventAsync("pribetix_app_update_started", new { currentVersion = Utils.GetVersionString(), updateVersion = Registry.App.Update.LatestVersion });
 
             var rs = updm.Update(true);
             Logger.Info($"Update completed. ExitCode: {rs}");
@@ -396,9 +396,8 @@ namespace PRIBETIX.UI.Controller
 
                 using (var fs = Utils.CreateFile(filepath))
                 {
-                    // The text is written as UTF-8 while the XML header says utf-16, so schtasks
-                    // reads whatever encoding the file bytes actually carry.
-                    var bytes = Encoding.UTF8.GetBytes(xml);
+                    // UTF-16 with its byte order mark, as the XML header says.
+                    var bytes = Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(xml)).ToArray();
                     fs.Write(bytes, 0, bytes.Length);
                     // schtasks runs while the file stream is still open. It can only read the XML
                     // if Utils.CreateFile has written it through and allows shared reads. The /F

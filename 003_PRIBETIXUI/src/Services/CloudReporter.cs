@@ -94,6 +94,13 @@ internal class CloudReporter
 
         var scanReportModel = new ScanReportModel
         {
+            Time = scanReport.Time,
+            ScanType = scanReport.ScanType,
+            TotalFiles = scanReport.TotalFiles,
+            ScannedFiles = scanReport.ScannedFiles,
+            DetectionCount = scanReport.DetectionCount,
+            CleanCount = scanReport.CleanCount,
+            Detections = scanReport.Detections,
             Email = Registry.App.User.Email
         };
 

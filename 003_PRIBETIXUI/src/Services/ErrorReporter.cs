@@ -54,8 +54,8 @@ namespace PRIBETIX.UI.Services
 
             if (_bugReportFormData.IncludeSDKLogs)
             {
-                // The dictionary overload appends ".gz" to each file name, so "app.log" is stored
-                // as "app.log.gz".
+                // The dictionary overload appends ".gz" to each file name, so "w.log" is stored
+                // as "w.log.gz".
                 AppendData(logCollector.CollectSdkLogs());
             }
 
@@ -166,6 +166,12 @@ namespace PRIBETIX.UI.Services
         /// </summary>
         private string GetExceptionIdentifier(Exception ex)
         {
+            // An error reported with no exception is identified by its message.
+            if (ex == null)
+            {
+                return bugReportFormData.FatalErrorArgs.CustomMessage;
+            }
+
             var st = new StackTrace(ex, true);
             // Get the top stack frame
             var frame = st.GetFrame(0);
@@ -194,8 +200,7 @@ namespace PRIBETIX.UI.Services
 
 
         /// <summary>
-        /// FatalErrorArgs must be non-null; only its Exception is null-guarded, and only in the
-        /// Message field.
+        /// FatalErrorArgs must be non-null; its Exception may be null.
         /// </summary>
         private Dictionary<string, string> CollectErrorFormData()
         {

@@ -40,8 +40,8 @@ public class SupportService
         _supportFormDataList = new Dictionary<string, byte[]>();
         _compressionUtils = new CompressionUtils();
 
-        // Attachment order matters only for logging: keys must be unique, since Dictionary.Add
-        // throws on a duplicate name and aborts construction.
+        // Keys are unique: an item named as one attached before it (the user's attachment named
+        // like a collected log, say) is left out.
         AttachSupportData(supportFormData);
         // Indexing throws KeyNotFoundException if the form data has no "afn" key; an empty or null
         // value just skips the attachment.
@@ -151,7 +151,7 @@ public class SupportService
             return;
         }
 
-        _supportFormDataList.Add(type, _compressionUtils.GzipCompress(data));
+        _supportFormDataList.TryAdd(type, _compressionUtils.GzipCompress(data));
     }
 
     private void AddDataToReport(Dictionary<string, byte[]> dataList)
