@@ -62,6 +62,8 @@ public class QuarantineController : BaseController
         return true;
     }
 
+    private const string RestoreFailedMessage = "The following item(s) could not be restored from quarantine. Please try again. If the problem continues, contact our Technical Support team for assistance.";
+
     /// <summary>
     /// Returns the original paths of the items that failed so the UI can list them; an empty list
     /// means all succeeded.
@@ -118,7 +120,7 @@ public class QuarantineController : BaseController
         // Items that could not be restored stay in quarantine: they are shown as failed, and are
         // neither reported nor whitelisted.
         var failedRestoreList = Restore(reportObjectList);
-        ShowFailure("Restore Failed", "The following item(s) could not be restored from quarantine. Please try again. If the problem continues, contact our Technical Support team for assistance.", failedRestoreList);
+        ShowFailure("Restore Failed", RestoreFailedMessage, failedRestoreList);
         reportObjectList = reportObjectList.Where(item => !failedRestoreList.Contains(item.Path)).ToList();
 
         var fpObjectList = new List<FalsePositiveObject>();
@@ -191,7 +193,7 @@ public class QuarantineController : BaseController
             case "Restore":
                 if (args.TryParseToObjectList<QUARANTINE_ITEM>(out var restoreObjectList))
                 {
-                    ShowFailure("Restore Failed", "The following item(s) could not be restored from quarantine. Please try again. If the problem continues, contact our Technical Support team for assistance.", Restore(restoreObjectList));
+                    ShowFailure("Restore Failed", RestoreFailedMessage, Restore(restoreObjectList));
                 }
                 break;
 
