@@ -15,7 +15,7 @@ public sealed class ProgramSession : IDisposable
     public const int SignatureErrorWindows = 10;
 
     public static readonly string Repository = FindRepository();
-    public static readonly string Base = Path.Combine(Repository, "003_PRIBETIXUI", "bin",
+    public static readonly string Base = Path.Combine(Repository, "PRIBETIX.UI", "bin",
         new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0");
 
     private readonly Process _process;
