@@ -6,9 +6,9 @@ namespace PRIBETIX.Diag
     {
         private static readonly string LOCAL_APP_DATA_DIR = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         private static readonly string APP_LOG_PATH = Path.Combine(LOCAL_APP_DATA_DIR, "Watchdog Anti-Virus", "app.log");
-        private static readonly string APP_REG_CU_APP_DIR = Path.Combine(LOCAL_APP_DATA_DIR, "Watchdog Anti-Virus", "lm_app.reg");
-        private static readonly string APP_REG_CU_GLB_DIR = Path.Combine(LOCAL_APP_DATA_DIR, "Watchdog Anti-Virus", "cu_glb.reg");
-        private static readonly string APP_REG_LM_GLB_DIR = Path.Combine(LOCAL_APP_DATA_DIR, "Watchdog Anti-Virus", "lm_sdk.reg");
+        private static readonly string APP_REG_LM_APP_PATH = Path.Combine(LOCAL_APP_DATA_DIR, "Watchdog Anti-Virus", "lm_app.reg");
+        private static readonly string APP_REG_CU_GLB_PATH = Path.Combine(LOCAL_APP_DATA_DIR, "Watchdog Anti-Virus", "cu_glb.reg");
+        private static readonly string APP_REG_LM_SDK_PATH = Path.Combine(LOCAL_APP_DATA_DIR, "Watchdog Anti-Virus", "lm_sdk.reg");
         private static readonly string SDK_LOG_PATH = Path.Combine(LOCAL_APP_DATA_DIR, "WSDK", "Logs", "w.log");
         private static readonly string SDK_UPDATE_LOG_PATH = Path.Combine(LOCAL_APP_DATA_DIR, "WSDK", "Logs", "update.log");
         private static readonly string SDK_SCAN_REPORT_DIR = Path.Combine(LOCAL_APP_DATA_DIR, "WSDK", "Reports");
@@ -89,19 +89,19 @@ namespace PRIBETIX.Diag
 
         private static void CollectAppRegistry()
         {
-            if (File.Exists(APP_REG_CU_APP_DIR))
+            if (File.Exists(APP_REG_LM_APP_PATH))
             {
-                LOG_COLLECTION.Add(Path.GetFileName(APP_REG_CU_APP_DIR), ReadFile(APP_REG_CU_APP_DIR));
+                LOG_COLLECTION.Add(Path.GetFileName(APP_REG_LM_APP_PATH), ReadFile(APP_REG_LM_APP_PATH));
             }
 
-            if (File.Exists(APP_REG_CU_GLB_DIR))
+            if (File.Exists(APP_REG_CU_GLB_PATH))
             {
-                LOG_COLLECTION.Add(Path.GetFileName(APP_REG_CU_GLB_DIR), ReadFile(APP_REG_CU_GLB_DIR));
+                LOG_COLLECTION.Add(Path.GetFileName(APP_REG_CU_GLB_PATH), ReadFile(APP_REG_CU_GLB_PATH));
             }
 
-            if (File.Exists(APP_REG_LM_GLB_DIR))
+            if (File.Exists(APP_REG_LM_SDK_PATH))
             {
-                LOG_COLLECTION.Add(Path.GetFileName(APP_REG_LM_GLB_DIR), ReadFile(APP_REG_LM_GLB_DIR));
+                LOG_COLLECTION.Add(Path.GetFileName(APP_REG_LM_SDK_PATH), ReadFile(APP_REG_LM_SDK_PATH));
             }
         }
 
