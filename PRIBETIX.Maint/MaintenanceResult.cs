@@ -12,7 +12,7 @@ public sealed class MaintenanceResult
     private const int MaxText = 512;
     [JsonPropertyOrder(1)] public int SchemaVersion { get; set; } = 1;
     [JsonPropertyOrder(2)] public string Operation { get; set; } = string.Empty;
-    [JsonPropertyOrder(3)] public int ExitCode { get; set; } = 23;
+    [JsonPropertyOrder(3)] public int ExitCode { get; set; } = MaintenanceExitCode.UnexpectedFailure;
     [JsonPropertyOrder(4)] public string Status { get; set; } = "unexpected-failure";
     [JsonPropertyOrder(5)] public string Phase { get; set; } = "created";
     [JsonPropertyOrder(6)] public string Cause { get; set; } = string.Empty;

@@ -29,7 +29,7 @@ public sealed class MaintenanceService
                 MaintenanceOperation.FinalizeInstall =>
                     FinalizeInstall(result, requireSignedWorker, requireRunningProductOnFinalize),
                 MaintenanceOperation.Diagnose => Diagnose(result, requireSignedWorker),
-                _ => Finish(result, 20, "invalid-arguments", "Unsupported operation.")
+                _ => Finish(result, MaintenanceExitCode.InvalidArguments, "invalid-arguments", "Unsupported operation.")
             };
         }
         catch (Exception exception)
@@ -39,7 +39,7 @@ public sealed class MaintenanceService
             return result.MutationStarted
                 ? RollBack(result, "Unexpected failure: " + MaintenanceResult.Bound(exception.Message),
                     false)
-                : Finish(result, 23, "unexpected-failure",
+                : Finish(result, MaintenanceExitCode.UnexpectedFailure, "unexpected-failure",
                     MaintenanceResult.Bound(exception.Message));
         }
     }
@@ -88,7 +88,7 @@ public sealed class MaintenanceService
                     Add(result, tasks);
                     // Rollback staging is left in place here; FinalizeInstall clears it.
                     return tasks.Succeeded
-                        ? Finish(result, 0, "success",
+                        ? Finish(result, MaintenanceExitCode.Success, "success",
                             "The copied WSDK and installed drivers are already verified healthy; native replacement was not required.")
                         : Failure(result, tasks,
                             "The existing WSDK state is healthy, but PRIBETIX task restoration failed.");
@@ -148,7 +148,7 @@ public sealed class MaintenanceService
         Add(result, tasks);
         if (!tasks.Succeeded) return RollBack(result,
             "Task restoration failed: " + tasks.Message, false, tasks);
-        return Finish(result, 0, "success",
+        return Finish(result, MaintenanceExitCode.Success, "success",
             "WSDK installation and readiness are verified; final PRIBETIX process readiness remains to be committed.");
     }
 
@@ -172,7 +172,7 @@ public sealed class MaintenanceService
         result.Phase = "commit";
         MaintenanceStepResult commit = platform.ClearRollbackState();
         Add(result, commit);
-        return commit.Succeeded ? Finish(result, 0, "success",
+        return commit.Succeeded ? Finish(result, MaintenanceExitCode.Success, "success",
             "WSDK, driver service, installed driver, and PRIBETIX tasks are verified absent.")
             : RollBack(result, "Rollback cleanup failed: " + commit.Message, false, commit);
     }
@@ -183,7 +183,7 @@ public sealed class MaintenanceService
         string cause)
     {
         return install
-            ? Finish(result, 3010, "reboot-required",
+            ? Finish(result, MaintenanceExitCode.RebootRequired, "reboot-required",
                 cause + " Rollback state is preserved; restart Windows and run the operation again.")
             : CompleteUninstallForReboot(result, cause);
     }
@@ -206,7 +206,7 @@ public sealed class MaintenanceService
         MaintenanceStepResult commit = platform.ClearRollbackState();
         Add(result, commit);
         return commit.Succeeded
-            ? Finish(result, 3010, "reboot-required",
+            ? Finish(result, MaintenanceExitCode.RebootRequired, "reboot-required",
                 cause + " PRIBETIX tasks were removed; restart Windows to complete driver removal.")
             : Failure(result, commit, cause + " Rollback cleanup failed before restart.");
     }
@@ -238,7 +238,7 @@ public sealed class MaintenanceService
         MaintenanceStepResult commit = platform.ClearRollbackState();
         Add(result, commit);
         return commit.Succeeded
-            ? Finish(result, 0, "success", "PRIBETIX and WSDK readiness are verified and the replacement is committed.")
+            ? Finish(result, MaintenanceExitCode.Success, "success", "PRIBETIX and WSDK readiness are verified and the replacement is committed.")
             : Failure(result, commit, "Readiness passed but rollback staging could not be committed.");
     }
 
@@ -261,7 +261,7 @@ public sealed class MaintenanceService
             if (!step.Succeeded) return Failure(result, step,
                 "Diagnosis found an unhealthy PRIBETIX/WSDK state.");
         }
-        return Finish(result, 0, "success",
+        return Finish(result, MaintenanceExitCode.Success, "success",
             "PRIBETIX payload, WSDK, drivers, registry, and readiness checks passed.");
     }
 
@@ -279,7 +279,7 @@ public sealed class MaintenanceService
                 "Worker or payload validation failed before mutation.");
         }
         if (platform.CancellationRequested)
-            return Finish(result, 24, "canceled", "Cancellation requested before shutdown.");
+            return Finish(result, MaintenanceExitCode.Canceled, "canceled", "Cancellation requested before shutdown.");
         MaintenanceStepResult stop = platform.StopAndSnapshot();
         Add(result, stop);
         return stop.Succeeded ? null : Failure(result, stop,
@@ -321,7 +321,7 @@ public sealed class MaintenanceService
             "Cancellation was requested but task state could not be restored.");
         MaintenanceStepResult clear = platform.ClearRollbackState();
         Add(result, clear);
-        return clear.Succeeded ? Finish(result, 24, "canceled",
+        return clear.Succeeded ? Finish(result, MaintenanceExitCode.Canceled, "canceled",
             "Cancellation requested before WSDK mutation; task state was restored.")
             : Failure(result, clear, "Cancellation was requested but rollback staging could not be cleared.");
     }
@@ -352,16 +352,16 @@ public sealed class MaintenanceService
         Add(result, rollback);
         result.RollbackSucceeded = rollback.Succeeded;
         if (!rollback.Succeeded)
-            return Finish(result, 26, "rollback-failed",
+            return Finish(result, MaintenanceExitCode.RollbackFailed, "rollback-failed",
                 cause + " Rollback failed: " + rollback.Message);
         // A canceled rollback exits 24 even when the source step required a reboot.
         if (canceled)
-            return Finish(result, 24, "canceled",
+            return Finish(result, MaintenanceExitCode.Canceled, "canceled",
                 cause + " The prior verified state was restored.");
         return source?.Status == MaintenanceStepStatus.RebootRequired
-            ? Finish(result, 3010, "reboot-required",
+            ? Finish(result, MaintenanceExitCode.RebootRequired, "reboot-required",
                 cause + " The prior state was restored but Windows requires a reboot.")
-            : Finish(result, 25, "rollback-complete",
+            : Finish(result, MaintenanceExitCode.RollbackComplete, "rollback-complete",
                 cause + " The prior verified state was restored.");
     }
 
@@ -381,7 +381,7 @@ public sealed class MaintenanceService
         result.Status = status;
         result.Cause = MaintenanceResult.Bound(cause);
         // RebootRequired follows only from exit code 3010, so every reboot path must use 3010.
-        result.RebootRequired = exitCode == 3010;
+        result.RebootRequired = exitCode == MaintenanceExitCode.RebootRequired;
         result.FinalState = MaintenanceResult.Bound(platform.DescribeState());
         result.TimestampUtc = DateTime.UtcNow.ToString("O");
         return result;
@@ -395,9 +395,9 @@ public sealed class MaintenanceService
     /// </summary>
     private static int ExitCodeFor(MaintenanceStepResult step) => step.Status switch
     {
-        MaintenanceStepStatus.NativeFailure => 21,
-        MaintenanceStepStatus.RebootRequired => 3010,
-        _ => 22
+        MaintenanceStepStatus.NativeFailure => MaintenanceExitCode.NativeOperationFailure,
+        MaintenanceStepStatus.RebootRequired => MaintenanceExitCode.RebootRequired,
+        _ => MaintenanceExitCode.VerificationFailure
     };
 
     private static string StatusFor(MaintenanceStepResult step) => step.Status switch

@@ -19,7 +19,7 @@ public static class Program
         {
             // Parsing failed, so the report path is recovered from the raw arguments and the exit
             // code is 20.
-            var result = new MaintenanceResult { Operation = "Invalid", ExitCode = 20, Status = "invalid-arguments", Phase = "parse", Cause = MaintenanceResult.Bound(error), FinalState = "not-evaluated" };
+            var result = new MaintenanceResult { Operation = "Invalid", ExitCode = MaintenanceExitCode.InvalidArguments, Status = "invalid-arguments", Phase = "parse", Cause = MaintenanceResult.Bound(error), FinalState = "not-evaluated" };
             TryWrite(CommandLineOptions.FindReportArgument(args), result, reportWriter);
             return result.ExitCode;
         }
@@ -27,7 +27,7 @@ public static class Program
         // The platform is disposed before the report is written. Any exception from creating or
         // running it yields exit code 23.
         try { using var platform = platformFactory(options); result2 = new MaintenanceService(platform).Execute(options.Operation, options.RequireSignedWorker, !options.DeferProductStart); }
-        catch (Exception ex) { result2 = MaintenanceResult.Create(options.Operation); result2.ExitCode = 23; result2.Status = "unexpected-failure"; result2.Phase = "startup"; result2.Cause = MaintenanceResult.Bound(ex.Message); result2.FinalState = "not-evaluated"; }
+        catch (Exception ex) { result2 = MaintenanceResult.Create(options.Operation); result2.ExitCode = MaintenanceExitCode.UnexpectedFailure; result2.Status = "unexpected-failure"; result2.Phase = "startup"; result2.Cause = MaintenanceResult.Bound(ex.Message); result2.FinalState = "not-evaluated"; }
         TryWrite(options.ReportFile, result2, reportWriter);
         return result2.ExitCode;
     }
