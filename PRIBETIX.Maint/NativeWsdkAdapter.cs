@@ -69,7 +69,7 @@ internal sealed class NativeWsdkAdapter : IDisposable
             ExtractMessage(output.GetAwaiter().GetResult()));
         if (child.ExitCode == 0) return MaintenanceStepResult.Success(message);
         // Exit code 10 from the child marks a failure to load the WSDK library at the exact path.
-        if (child.ExitCode == 10)
+        if (child.ExitCode == NativeWsdkChild.ExitLoadFailed)
         {
             LoadFailed = true;
             return Failed(verb, "Unable to load exact-path WSDK: " + message);
@@ -82,8 +82,8 @@ internal sealed class NativeWsdkAdapter : IDisposable
     /// <summary>Extracts a result/error frame field. Empty messages remain empty.</summary>
     internal static string ExtractMessage(string output)
     {
-        int record = output.IndexOf('\u001E');
-        int unit = record < 0 ? -1 : output.IndexOf('\u001F', record + 1);
+        int record = output.IndexOf(NativeWsdkChild.MessageStart);
+        int unit = record < 0 ? -1 : output.IndexOf(NativeWsdkChild.MessageEnd, record + 1);
         return unit >= 0 ? output.Substring(record + 1, unit - record - 1) : output;
     }
 
