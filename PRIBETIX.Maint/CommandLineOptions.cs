@@ -86,7 +86,7 @@ public sealed class CommandLineOptions
         if (options.CancellationFile is not null && !IsAllowedTransient(options.CancellationFile)) return Fail("The cancellation path is outside an allowed transient root.", out error);
         // int.TryParse accepts a sign, so "-5" parses and is rejected here by the positive-partner
         // rule.
-        if (options.ProductId != 3 || options.PartnerId <= 0) return Fail("Product or partner identity is invalid.", out error);
+        if (options.ProductId != MaintenanceManifest.ProductId || options.PartnerId <= 0) return Fail("Product or partner identity is invalid.", out error);
         return string.Equals(options.PackageVersion, "1.9.52", StringComparison.Ordinal) || Fail("Package version does not match the worker manifest.", out error);
     }
 
