@@ -23,13 +23,13 @@ public static class Program
             TryWrite(CommandLineOptions.FindReportArgument(args), result, reportWriter);
             return result.ExitCode;
         }
-        MaintenanceResult result2;
+        MaintenanceResult outcome;
         // The platform is disposed before the report is written. Any exception from creating or
         // running it yields exit code 23.
-        try { using var platform = platformFactory(options); result2 = new MaintenanceService(platform).Execute(options.Operation, options.RequireSignedWorker, !options.DeferProductStart); }
-        catch (Exception ex) { result2 = MaintenanceResult.Create(options.Operation); result2.ExitCode = MaintenanceExitCode.UnexpectedFailure; result2.Status = "unexpected-failure"; result2.Phase = "startup"; result2.Cause = MaintenanceResult.Bound(ex.Message); result2.FinalState = "not-evaluated"; }
-        TryWrite(options.ReportFile, result2, reportWriter);
-        return result2.ExitCode;
+        try { using var platform = platformFactory(options); outcome = new MaintenanceService(platform).Execute(options.Operation, options.RequireSignedWorker, !options.DeferProductStart); }
+        catch (Exception ex) { outcome = MaintenanceResult.Create(options.Operation); outcome.ExitCode = MaintenanceExitCode.UnexpectedFailure; outcome.Status = "unexpected-failure"; outcome.Phase = "startup"; outcome.Cause = MaintenanceResult.Bound(ex.Message); outcome.FinalState = "not-evaluated"; }
+        TryWrite(options.ReportFile, outcome, reportWriter);
+        return outcome.ExitCode;
     }
     private static void TryWrite(string? path, MaintenanceResult result, Action<string, MaintenanceResult> writer)
     {
