@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace PRIBETIX.Maint.Tests;
 
-/// <summary>The worker's child (job 31) in this process against the engine stand-in in sdk/ beside the tests.</summary>
+/// <summary>The worker's child in this process against the engine stand-in in sdk/ beside the tests.</summary>
 public class NativeChildTests
 {
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
