@@ -449,15 +449,15 @@ namespace PRIBETIX.UI.Application
         {
             PRIBETIX.Shared.Logging.Logger.Info("OnFatalEvent event triggered.");
 
-            var _args = new PRIBETIX.Domain.Dto.FatalErrorArgsDto
+            var argsDto = new PRIBETIX.Domain.Dto.FatalErrorArgsDto
             {
                 CustomMessage = args.CustomMessage,
                 Exception = new PRIBETIX.Shared.Exceptions.ScriptException(args.Exception.Message, args.Exception.StackTrace)
             };
-            var response = CallFunction("App.onFatalError", _args.ToSciterObject()).Get(false);
+            var response = CallFunction("App.onFatalError", argsDto.ToSciterObject()).Get(false);
             if (response)
             {
-                ReportErrorToCloud(new PRIBETIX.Shared.Logging.FatalErrorArgs(_args.CustomMessage, _args.Exception));
+                ReportErrorToCloud(new PRIBETIX.Shared.Logging.FatalErrorArgs(argsDto.CustomMessage, argsDto.Exception));
             }
         }
 
