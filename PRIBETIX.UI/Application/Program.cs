@@ -163,9 +163,9 @@ namespace PRIBETIX.UI.Application
         /// Writes the exception to the event log and the app log, then always terminates with exit
         /// code 1.
         /// </summary>
-        private static void AppDomainUnhandledException(object sender, UnhandledExceptionEventArgs exception)
+        private static void AppDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            Exception ex = (Exception)exception.ExceptionObject;
+            Exception ex = (Exception)e.ExceptionObject;
 
             try
             {
