@@ -521,7 +521,6 @@ namespace PRIBETIX.UI.Application
         {
             PRIBETIX.Shared.Logging.Logger.Debug("OnEvent - " + route);
             var src = route.Split('.', 2).FirstOrDefault();
-            var dst = route.Split('.', 2).LastOrDefault();
 
             int exitCode = 0;
             string output = null;
