@@ -18,27 +18,27 @@ namespace PRIBETIX.Domain.Rebrands
 
         static RebrandManager()
         {
-            resourceManager = CreateResourceAssemblyByPartnerId(Config.Registry.SDK.PartnerId);
+            resourceManager = CreateResourceManagerByPartnerId(Config.Registry.SDK.PartnerId);
             if (!resourceManager.TryGetObject("brand", out var brand) || brand == null)
             {
-                resourceManager = CreateResourceAssemblyByPartnerId((int)PartnerList.LorreNex);
+                resourceManager = CreateResourceManagerByPartnerId((int)PartnerList.LorreNex);
             }
 
             partnerInfo = JsonConvert.DeserializeObject<PartnerInfo>(Encoding.UTF8.GetString((byte[])resourceManager.GetObject("brand")));
         }
 
-        private static ResourceManager CreateResourceAssemblyByPartnerId(int partnerId)
+        private static ResourceManager CreateResourceManagerByPartnerId(int partnerId)
         {
             return new ResourceManager(string.Format(CultureInfo.InvariantCulture, "PRIBETIX.Domain.Rebrands.Partner{0}.Resource", partnerId), Assembly.GetExecutingAssembly());
         }
 
-        private static bool TryGetObject(this ResourceManager resourceManager, string brand, out object resourceObj)
+        private static bool TryGetObject(this ResourceManager resourceManager, string name, out object resourceObj)
         {
             resourceObj = null;
 
             try
             {
-                resourceObj = resourceManager.GetObject(brand);
+                resourceObj = resourceManager.GetObject(name);
                 return true;
             }
             catch (MissingManifestResourceException exc)
