@@ -31,9 +31,9 @@ public static class DataProtection
         {
             var data = Convert.FromBase64String(cipher);
 
-            var encrytedData = ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
+            var decryptedData = ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
 
-            return Encoding.Unicode.GetString(encrytedData);
+            return Encoding.Unicode.GetString(decryptedData);
         }
         catch (Exception )
         {
