@@ -83,8 +83,7 @@ namespace PRIBETIX.Domain.Config
                 set
                 {
 
-                    bool val = value;
-                    AddValueToSaveList(GenerateHKLMPath(), "DebugMode", val ? 1 : 0);
+                    AddValueToSaveList(GenerateHKLMPath(), "DebugMode", value ? 1 : 0);
                 }
             }
             public static string? ShellScanPath
@@ -96,8 +95,7 @@ namespace PRIBETIX.Domain.Config
                 }
                 set
                 {
-                    string? val = value;
-                    AddValueToSaveList(GenerateHKLMPath(), "ShellScanPath", val);
+                    AddValueToSaveList(GenerateHKLMPath(), "ShellScanPath", value);
                 }
             }
             #endregion
@@ -160,8 +158,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        string val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "ActiveLanguage", val);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "ActiveLanguage", value);
                     }
                 }
                 #endregion
@@ -183,8 +180,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        bool val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "DisplayTrayNotification", val ? 1 : 0);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "DisplayTrayNotification", value ? 1 : 0);
                     }
                 }
 
@@ -201,8 +197,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        bool val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "DisplayPromoNotification", val ? 1 : 0);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "DisplayPromoNotification", value ? 1 : 0);
                     }
                 }
 
@@ -215,8 +210,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        object val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "Theme", val);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "Theme", value);
                     }
                 }
 
@@ -233,8 +227,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        bool val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "AutoLaunch", val ? 1 : 0);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "AutoLaunch", value ? 1 : 0);
                     }
                 }
 
@@ -254,8 +247,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        bool val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "RealtimeProtection", val ? 1 : 0);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "RealtimeProtection", value ? 1 : 0);
                     }
                 }
 
@@ -271,8 +263,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        bool val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "WebProtection", val ? 1 : 0);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "WebProtection", value ? 1 : 0);
                     }
                 }
 
@@ -288,8 +279,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        int val = (int)value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "RealtimeAction", val);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "RealtimeAction", (int)value);
                     }
                 }
 
@@ -305,8 +295,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        bool val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "CloudScanner", val ? 1 : 0);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "CloudScanner", value ? 1 : 0);
                     }
                 }
 
@@ -322,8 +311,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        bool val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "AutoUpload", val ? 1 : 0);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "AutoUpload", value ? 1 : 0);
                     }
                 }
 
@@ -339,8 +327,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        bool val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "AutoUpdate", val ? 1 : 0);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "AutoUpdate", value ? 1 : 0);
                     }
                 }
 
@@ -356,8 +343,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        Enums.ScheduledScanOption val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "ScheduledScan", (int)val);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "ScheduledScan", (int)value);
                     }
                 }
 
@@ -373,8 +359,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        Enums.DetectionAction val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "DetectionAction", (int)val);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "DetectionAction", (int)value);
                     }
                 }
                 #endregion
@@ -384,8 +369,7 @@ namespace PRIBETIX.Domain.Config
                     get => GetValue<string>(GenerateHKLMPath("Settings"), "LastUpdate");
                     set
                     {
-                        string val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "LastUpdate", val);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "LastUpdate", value);
                     }
                 }
                 public static string LastScan
@@ -393,8 +377,7 @@ namespace PRIBETIX.Domain.Config
                     get => GetValue<string>(GenerateHKLMPath("Settings"), "LastScan");
                     set
                     {
-                        string val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Settings"), "LastScan", val);
+                        AddValueToSaveList(GenerateHKLMPath("Settings"), "LastScan", value);
                     }
                 }
                 #endregion
@@ -691,8 +674,7 @@ namespace PRIBETIX.Domain.Config
                     get => GetValue<string>(GenerateHKLMPath("Proxy"), "Host");
                     set
                     {
-                        string val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Proxy"), "Host", val);
+                        AddValueToSaveList(GenerateHKLMPath("Proxy"), "Host", value);
                     }
                 }
                 public static int? Port
@@ -700,8 +682,7 @@ namespace PRIBETIX.Domain.Config
                     get => GetValue<int?>(GenerateHKLMPath("Proxy"), "Port");
                     set
                     {
-                        int? val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Proxy"), "Port", val);
+                        AddValueToSaveList(GenerateHKLMPath("Proxy"), "Port", value);
                     }
                 }
 
@@ -710,8 +691,7 @@ namespace PRIBETIX.Domain.Config
                     get => GetValue<string>(GenerateHKLMPath("Proxy"), "UserName");
                     set
                     {
-                        string val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Proxy"), "UserName", val);
+                        AddValueToSaveList(GenerateHKLMPath("Proxy"), "UserName", value);
                     }
                 }
 
@@ -1169,8 +1149,7 @@ namespace PRIBETIX.Domain.Config
                     }
                     set
                     {
-                        bool val = value;
-                        AddValueToSaveList(GenerateHKLMPath("Update"), "IsForced", val ? 1 : 0);
+                        AddValueToSaveList(GenerateHKLMPath("Update"), "IsForced", value ? 1 : 0);
                     }
                 }
                 public static string LatestVersion
