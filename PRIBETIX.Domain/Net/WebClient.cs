@@ -31,7 +31,7 @@ namespace PRIBETIX.Domain.Net
         /// </summary>
         private const int CHECK_INTERNET_TIMEOUT = 1000;
         private const string HTTP_204_URL = "http://g.cn/generate_204";
-        private const int CHECK_INTERNET_TIMEOUT_2 = 1500;
+        private const int HTTP_204_TIMEOUT = 1500;
 
         /// <summary>
         /// Static: once any instance has an answer from the proxy dialog, no instance shows it
@@ -296,12 +296,12 @@ namespace PRIBETIX.Domain.Net
                     foreach (var item in fileData)
                     {
                         var file = item.Value;
-                        string postData2 =
+                        string filePartHeader =
                             $"--{FormDataBoundary}\r\n"
                             + $"Content-Disposition: form-data; name=\"{item.Key}\"; filename=\"{item.Key}\"\r\n"
                             + $"Content-Type: application/octet-stream\r\n\r\n";
 
-                        stream.Write(Encoding.UTF8.GetBytes(postData2), 0, Encoding.UTF8.GetByteCount(postData2));
+                        stream.Write(Encoding.UTF8.GetBytes(filePartHeader), 0, Encoding.UTF8.GetByteCount(filePartHeader));
 
                         stream.Write(file, 0, file.Length);
 
@@ -514,13 +514,13 @@ namespace PRIBETIX.Domain.Net
             {
                 // A separate request so that the 1500 ms timeout covers the whole call. It still
                 // reuses the client's current proxy.
-                HttpWebRequest webReq1 = (HttpWebRequest)WebRequest.Create(HTTP_204_URL);
-                webReq1.Proxy = webClient.Proxy;
-                webReq1.UserAgent = "Android";
-                webReq1.KeepAlive = false;
-                webReq1.Timeout = CHECK_INTERNET_TIMEOUT_2;
+                HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(HTTP_204_URL);
+                webReq.Proxy = webClient.Proxy;
+                webReq.UserAgent = "Android";
+                webReq.KeepAlive = false;
+                webReq.Timeout = HTTP_204_TIMEOUT;
 
-                using (HttpWebResponse webResp = (HttpWebResponse)webReq1.GetResponse())
+                using (HttpWebResponse webResp = (HttpWebResponse)webReq.GetResponse())
                 {
                     // Only an empty 204 counts as connected. Any other answer, such as a login
                     // page, counts as not connected.
