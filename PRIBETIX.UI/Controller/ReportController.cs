@@ -75,7 +75,7 @@ public class ReportController : BaseController
                         {
                             FileName = Path.GetFileName(file),
                             ReportTime = report.Time.StartTime,
-                            ReportType = report.ScanType == 1 ? "Custom Scan" : "System Scan",
+                            ReportType = report.ScanType == (int)SDK.SCAN_TYPE.SCAN_PATH ? "Custom Scan" : "System Scan",
                             ScanResult = report.DetectionCount > 0 ? "Infected" : "Clean"
                         });
                     }
