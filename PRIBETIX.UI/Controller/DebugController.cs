@@ -126,9 +126,7 @@ public class DebugController : BaseController
 
     private bool IsDebugging()
     {
-        const bool isDebugging = false;
-
-        return isDebugging;
+        return false;
     }
 
     private string GetSciterVersion()
