@@ -68,7 +68,7 @@ public class DebugController : BaseController
             DriverVersion   = GetDriverVersion(),
             LastScan        = new DateTime(Convert.ToInt64(App.Settings.LastScan)),
             IsDebugMode     = App.DebugMode,
-            IsDebugDb       = IsDriverDbExist(),
+            IsDebugDb       = IsDebugDbExist(),
         };
 
         return debugInfo;
@@ -153,7 +153,7 @@ public class DebugController : BaseController
         return string.Empty;
     }
 
-    private bool IsDriverDbExist()
+    private bool IsDebugDbExist()
     {
         try
         {
