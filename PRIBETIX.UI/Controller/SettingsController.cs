@@ -101,7 +101,7 @@ namespace PRIBETIX.UI.Controller
             var lastUpdate = Registry.App.Settings.LastUpdate.TimeAgo(out lastUpdateDigit);
             // The SDK version is asked for on every read of the preferences, so each
             // Get.Preferences call goes through SdkController.
-            var tdVersion = SdkController.GetInstance(_sdkManager).GetSdkVersion();
+            var sdkVersion = SdkController.GetInstance(_sdkManager).GetSdkVersion();
 
             var pref = new Preferences()
             {
@@ -118,7 +118,7 @@ namespace PRIBETIX.UI.Controller
                 ScheduledScan = (int)Registry.App.Settings.ScheduledScan,
                 DetectionAction = (int)Registry.App.Settings.DetectionAction,
                 AppVersion = Utils.GetVersionString(),
-                SdkVersion = tdVersion.ToString(),
+                SdkVersion = sdkVersion.ToString(),
                 LastScan = lastScan,
                 LastUpdateText = lastUpdate,
                 LastUpdateDigit = lastUpdateDigit,
