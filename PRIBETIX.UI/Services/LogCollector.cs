@@ -84,7 +84,7 @@ namespace PRIBETIX.UI.Services
             {
                 // Includes the license key and the user and machine names, so this payload
                 // identifies the user.
-                var appcore = new ClientData()
+                var clientData = new ClientData()
                 {
                     ComputerName = Environment.MachineName,
                     UserName = Environment.UserName,
@@ -105,9 +105,9 @@ namespace PRIBETIX.UI.Services
                 // them unset.
                 Utils.GetDomainInfo(ref isDomainMember, ref domainStatus);
 
-                appcore.IsDomainMember = isDomainMember;
-                appcore.DomainStatus = domainStatus;
-                return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(appcore));
+                clientData.IsDomainMember = isDomainMember;
+                clientData.DomainStatus = domainStatus;
+                return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(clientData));
             }
             catch(Exception ex)
             {
