@@ -281,15 +281,15 @@ namespace PRIBETIX.UI.Services
         {
             try
             {
-                var _relationalAppRegPath = Path.Combine(appDataPath, "lm_sdk.reg");
-                var _relationalAppRegPathAppReg = Path.Combine(appDataPath, "lm_app.reg");
+                var sdkRegExportPath = Path.Combine(appDataPath, "lm_sdk.reg");
+                var appRegExportPath = Path.Combine(appDataPath, "lm_app.reg");
                 var sdkRegPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\WSDKGlobalReg";
                 var appRegPath = "HKEY_LOCAL_MACHINE\\SOFTWARE\\" + RebrandManager.BrandInfo.DefaultDirName;
 
                 // /C applies to the whole "&&" line. The second export runs only if the first
                 // succeeds, and only the first forces the 64-bit registry view.
-                string sdkExportComm = "/C reg export \"" + sdkRegPath + "\" \"" + _relationalAppRegPath + "\" /y /reg:64";
-                string appExportComm = "reg export \"" + appRegPath + "\" \"" + _relationalAppRegPathAppReg + "\" /y";
+                string sdkExportComm = "/C reg export \"" + sdkRegPath + "\" \"" + sdkRegExportPath + "\" /y /reg:64";
+                string appExportComm = "reg export \"" + appRegPath + "\" \"" + appRegExportPath + "\" /y";
 
                 // The exit code is only logged; a failed export shows up later as a missing .reg
                 // file.
