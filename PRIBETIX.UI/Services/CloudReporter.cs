@@ -152,13 +152,13 @@ internal class CloudReporter
             Email = Registry.App.User.Email
         };
 
-        string scanReportModelJson = JsonConvert.SerializeObject(realtimeReportModel);
-        byte[] scanReportModelData = System.Text.Encoding.UTF8.GetBytes(scanReportModelJson);
+        string realtimeReportModelJson = JsonConvert.SerializeObject(realtimeReportModel);
+        byte[] realtimeReportModelData = System.Text.Encoding.UTF8.GetBytes(realtimeReportModelJson);
         var compressionUtils = new CompressionUtils();
 
         var paramPairs = new Dictionary<string, byte[]>
         {
-            { "rt", compressionUtils.GzipCompress(scanReportModelData) }
+            { "rt", compressionUtils.GzipCompress(realtimeReportModelData) }
         };
         try
         {
