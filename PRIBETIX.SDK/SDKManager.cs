@@ -291,7 +291,7 @@ namespace PRIBETIX.SDK
             // The cast and the product are both checked, so a count that is too large throws
             // OverflowException instead of wrapping. For example, 4 items of 520 bytes allocate
             // 2,080 bytes.
-            item_array = Marshal.AllocHGlobal(checked((int)count * (int)item_size));
+            item_array = Marshal.AllocHGlobal(checked((int)count * item_size));
             try
             {
                 if (!wsdk_list_quarantines(item_array, ref count))
@@ -304,7 +304,7 @@ namespace PRIBETIX.SDK
                 {
                     // Items sit back to back, so item i starts at i * item_size. Each one is
                     // copied into a managed struct before the finally frees the buffer.
-                    var current_item = item_array + i * (int)item_size;
+                    var current_item = item_array + i * item_size;
                     quarantine_list.Add((QUARANTINE_ITEM)Marshal.PtrToStructure(current_item, typeof(QUARANTINE_ITEM)));
                 }
             }
