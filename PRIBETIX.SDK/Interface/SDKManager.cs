@@ -80,7 +80,7 @@ namespace PRIBETIX.SDK.Interface
                         // instead of returning early.
                         throw new SDKException("Failed to initialize WSDK!");
                     }
-                    // Set only after a successful native init, so IsInitialied never reports a
+                    // Set only after a successful native init, so IsInitialized never reports a
                     // failed start as ready.
                     _isInitialized = true;
                 }
@@ -91,7 +91,7 @@ namespace PRIBETIX.SDK.Interface
         /// <summary>
         /// WSDK 초기화 여부
         /// </summary>
-        public bool IsInitialied()
+        public bool IsInitialized()
         {
             return _isInitialized;
         }
