@@ -1,8 +1,8 @@
 namespace PRIBETIX.Tests;
 
 /// <summary>
-/// Jobs 7, 8, 11, 21, 23, 26, 27, 28, the error and false-positive reports and the analytics
-/// events, each from its start against the cloud stand-in.
+/// The starts, page calls and background work that reach the cloud, the error and false-positive
+/// reports and the analytics events, each from its start against the cloud stand-in.
 /// </summary>
 public class CloudJobTests : IClassFixture<Cloud>
 {

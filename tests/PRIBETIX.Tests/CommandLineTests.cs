@@ -3,7 +3,7 @@ using PRIBETIX.UI.Services;
 namespace PRIBETIX.Tests;
 
 /// <summary>
-/// Jobs 2, 3, 5, 6, 9 and 10, and the second start of job 1: the command-line modes and a start
+/// The command-line modes, and a start
 /// while a main window runs (single-instance mutex and window messages of the same session).
 /// </summary>
 public class CommandLineTests

@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 namespace PRIBETIX.Tests;
 
 /// <summary>
-/// Jobs 14 to 20, 22, 24 and 25: the page's calls typed into the console page of a started PRIBETIX.exe,
+/// The page's calls typed into the console page of a started PRIBETIX.exe,
 /// on a folder made for the run (the EICAR test file, made here, and clean files).
 /// </summary>
 public sealed class PageCallTests : IDisposable

@@ -3,7 +3,7 @@ using System.Xml.Linq;
 namespace PRIBETIX.Tests;
 
 /// <summary>
-/// Jobs 1, 4, 12 and 13: starts of PRIBETIX.exe.
+/// Starts of PRIBETIX.exe: the main window, the proxy window, the health check and the fatal error window.
 /// </summary>
 public class StartTests
 {
